@@ -1,0 +1,11 @@
+using Microsoft.Maui.Controls;
+using Microsoft.Maui.Layouts;
+using Zenmetix.Vision.UI.Utils;
+using Color = Microsoft.Maui.Graphics.Color;
+using Colors = Microsoft.Maui.Graphics.Colors;
+
+namespace Zenmetix.Vision.UI.Controls.Flyouts;
+
+public partial class CustomFlyout : Grid
+{
+}

@@ -1,0 +1,8 @@
+namespace Zenmetix.Vision.Model.Messaging.Messages;
+
+/// <summary>
+/// Sent with no data after a configuration profile is updated.
+/// </summary>
+public class ConfigurationProfileUpdatedMessage
+{
+}

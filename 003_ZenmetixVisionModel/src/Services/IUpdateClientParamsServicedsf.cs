@@ -1,0 +1,9 @@
+namespace Zenmetix.Vision.Model.Services;
+
+public interface IUpdateClientParamsServicedsf
+{
+    /// <summary>
+    /// Note the order: height comes before width.
+    /// </summary>
+    void UpdateClientParams(int viewPortHeight, int viewPortWidth);
+}
