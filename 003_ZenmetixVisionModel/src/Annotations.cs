@@ -21,6 +21,15 @@ namespace Zenmetix.Vision.Model
   public sealed class NotNullAttribute : Attribute { }
 
   /// <summary>
+  /// Indicates that the value of the marked element could be <c>null</c> sometimes.
+  /// </summary>
+  [AttributeUsage(
+    AttributeTargets.Method | AttributeTargets.Parameter | AttributeTargets.Property |
+    AttributeTargets.Delegate | AttributeTargets.Field | AttributeTargets.Event,
+    AllowMultiple = true)]
+  public sealed class CanBeNullAttribute : Attribute { }
+
+  /// <summary>
   /// A parameter annotated with this attribute is required to be a compile-time constant.
   /// Passing non-constant argument (even if it has a constant value) to such a parameter will highlight a warning.
   /// Could be used to make sure the initialization value of a dependency property or an attached property is baked into code.

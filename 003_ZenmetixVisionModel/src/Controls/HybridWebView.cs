@@ -20,7 +20,7 @@ namespace Zenmetix.Vision.Model.Controls;
 /// The custom web view.
 /// Is managing the web view component and its event's.
 /// </summary>
-public class HybridWebView : WebView, IHybridWebView
+public class HybridWebView : WebView, Interfaces.IHybridWebView
 {
     /// <summary>
     /// Guards both static pending-dialog maps; they are shared by every instance, so one prompt per
@@ -356,8 +356,8 @@ public class HybridWebView : WebView, IHybridWebView
 
     public void InvokeAction(string data)
     {
-        // Always tagged as the Main window with no session token, whatever Identifier holds.
-        JavaScriptAction?.Invoke(this, new JavaScriptActionEventArgs(new Web.WebViewPayload(VisualisationWindowIdentifier.Main, data, SessionToken: null)));
+        // Always tagged as the Main window, whatever Identifier holds.
+        JavaScriptAction?.Invoke(this, new JavaScriptActionEventArgs(new Web.WebViewPayload(VisualisationWindowIdentifier.Main, data)));
     }
 
     private void ForceRemoveCertificates(RemoveCertificatesMessage message)

@@ -113,12 +113,12 @@ public class ConfigurationProfile : IdentifiableObject, ICloneable
     }
 
     /// <summary>
-    /// Any value other than Backup gives the main server's parameters. Throws ArgumentException
+    /// Any value other than BackupServer gives the main server's parameters. Throws ArgumentException
     /// when that server's host is empty or its port is 0.
     /// </summary>
     public ServerParameters GetServerParameters(ServerType serverType)
     {
-        if (serverType == ServerType.Backup)
+        if (serverType == ServerType.BackupServer)
         {
             return new ServerParameters(IsTlsEnabledOnBackupServer, BackupServerHost, BackupServerPort,
                 BackupServerTimeout, BackupServerLoginTimeout);

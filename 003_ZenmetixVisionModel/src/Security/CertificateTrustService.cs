@@ -249,8 +249,10 @@ public class CertificateTrustService : ICertificateTrustService {
         var page = window.Page;
         if (page?.Handler?.PlatformView is null) return false;
 
+#if WINDOWS
         // On WinUI the page's native element must already be attached to a visual tree.
         if (page.Handler.PlatformView is Microsoft.UI.Xaml.FrameworkElement { XamlRoot: null }) return false;
+#endif
 
         return true;
     }

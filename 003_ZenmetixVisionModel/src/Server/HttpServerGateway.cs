@@ -118,8 +118,8 @@ public class HttpServerGateway : IServerGateway
         }
 
         return result.Active
-            ? ServerHealthCheckService.HealthCheckResult.Active
-            : ServerHealthCheckService.HealthCheckResult.Inactive;
+            ? ServerHealthCheckService.HealthCheckResult.Healthy
+            : ServerHealthCheckService.HealthCheckResult.ServerNotActive;
     }
 
     public async Task<IEnumerable<string>> GetDevicesAsync(string endpoint, int timeout, string username,

@@ -45,9 +45,9 @@ namespace Zenmetix.Vision.Model.Services
           viewPortWidth, 
           viewPortHeight);
 
-      // Any outcome other than Success clears the token, so a previous session's token is not
+      // Any outcome other than Succeeded clears the token, so a previous session's token is not
       // reused.
-      if (loginResult.Outcome == LoginOutcome.Success)
+      if (loginResult.Outcome == LoginOutcome.Succeeded)
       {
         RenewSessionToken(loginResult.WebViewTargetUrl);
       }

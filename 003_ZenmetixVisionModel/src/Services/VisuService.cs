@@ -205,8 +205,8 @@ public partial class VisuService : ObservableObject
         var mode = !_isAppInForeground
             ? ServerHealthCheckService.PollingMode.Background
             : _isVisualisationVisible
-                ? ServerHealthCheckService.PollingMode.ForegroundVisualisation
-                : ServerHealthCheckService.PollingMode.ForegroundNoVisualisation;
+                ? ServerHealthCheckService.PollingMode.Foreground
+                : ServerHealthCheckService.PollingMode.Background;
 
         _serverHealthCheckService.SetPollingMode(mode);
     }
@@ -307,7 +307,7 @@ public partial class VisuService : ObservableObject
 
         // With unknown certificates accepted the screen reports a self-signed certificate,
         // otherwise a certificate error.
-        var loadingReason = AcceptUnknownCertificates ? ConnectionStatus.SelfSignedCertificate : ConnectionStatus.CertificateError;
+        var loadingReason = AcceptUnknownCertificates ? ConnectionStatus.SslErrorWithClearOption : ConnectionStatus.SslError;
         _logger.LogWarning(
             "Profile '{ProfileName}': the TLS certificate of {Host} was rejected, the connection was stopped",
             _configurationProfileProvider.GetCurrent()?.Name ?? "_NONE_",
@@ -606,7 +606,7 @@ public partial class VisuService : ObservableObject
         if (_serverHealthCheckService.LastHealthCheckResult == ServerHealthCheckService.HealthCheckResult.VersionMismatch)
         {
             // the server version does not match the reference version
-            _handleUrlService.ShowLoadingScreen(ConnectionStatus.VersionMismatch,
+            _handleUrlService.ShowLoadingScreen(ConnectionStatus.VersionNotSupported,
                 $"{_serverGateway.ReferenceVersion.Major}.{_serverGateway.ReferenceVersion.Minor}.{_serverGateway.ReferenceVersion.Build}",
                 $"{_serverGateway.VisuVersion?.Major}.{_serverGateway.VisuVersion?.Minor}.{_serverGateway.VisuVersion?.Build}");
 
@@ -619,14 +619,14 @@ public partial class VisuService : ObservableObject
         if (_serverHealthCheckService.InitialConnectionEstablished)
         {
             loadingStatus.Message = (_serverHealthCheckService.ActiveServerType == ServerType.MainServer
-                ? ConnectionStatus.MainServerConnectionLost
-                : ConnectionStatus.WorkerServerConnectionLost).ToString();
+                ? ConnectionStatus.ReconnectingMainServer
+                : ConnectionStatus.ReconnectingBackupServer).ToString();
         }
         else
         {
             loadingStatus.Message = (_serverHealthCheckService.ActiveServerType == ServerType.MainServer
-                ? ConnectionStatus.MainServerNotAvailable
-                : ConnectionStatus.WorkerServerNotAvailable).ToString();
+                ? ConnectionStatus.ConnectingMainServer
+                : ConnectionStatus.ConnectingBackupServer).ToString();
         }
 
         if (IsByodMode)

@@ -1,4 +1,4 @@
-namespace Zenmetix.Vision.Resources {
+namespace Zenmetix.Vision.Model.Resources {
     using System;
     
     
@@ -29,7 +29,7 @@ namespace Zenmetix.Vision.Resources {
         internal static global::System.Resources.ResourceManager ResourceManager {
             get {
                 if ((resourceMan == null)) {
-                    global::System.Resources.ResourceManager temp = new global::System.Resources.ResourceManager("Zenmetix.Vision.Resources.Translations", typeof(Translations).Assembly);
+                    global::System.Resources.ResourceManager temp = new global::System.Resources.ResourceManager("Zenmetix.Vision.Model.Resources.Translations", typeof(Translations).Assembly);
                     resourceMan = temp;
                 }
                 return resourceMan;
