@@ -1,9 +1,13 @@
 using Microsoft.Maui.Handlers;
+#if WINDOWS
 using Microsoft.UI;
 using Microsoft.UI.Xaml.Media;
+#endif
 using UiEntry = Microsoft.Maui.Controls.Entry;
+#if WINDOWS
 using UwpBorder = Microsoft.UI.Xaml.Controls.Border;
 using UwpBrush = Microsoft.UI.Xaml.Media.SolidColorBrush;
+#endif
 
 namespace Zenmetix.Vision.UI.Controls;
 
@@ -56,6 +60,7 @@ public static class EntryFocusSuppressor
 
     private static void ApplyBorderless(UiEntry entry)
     {
+#if WINDOWS
         // Null before a handler exists or when the platform view is not a WinUI TextBox; then
         // nothing changes.
         var native = entry.Handler?.PlatformView as Microsoft.UI.Xaml.Controls.TextBox;
@@ -69,5 +74,6 @@ public static class EntryFocusSuppressor
         native.Resources["TextControlBorderBrushDisabled"] = t;
         // Zero thickness removes the space the border would take, not just its colour.
         native.BorderThickness = new Microsoft.UI.Xaml.Thickness(0);
+#endif
     }
 }

@@ -5,6 +5,8 @@ using Zenmetix.Vision.Model.Models;
 using Zenmetix.Vision.Model.Services;
 using Zenmetix.Vision.UI.ViewModels;
 using Mopups.Pages;
+using Microsoft.Maui.Controls;
+using Microsoft.Maui.Controls.Xaml;
 using MopupNavigator = Mopups.Services.MopupService;
 
 namespace Zenmetix.Vision.UI.Controls;
@@ -13,9 +15,15 @@ namespace Zenmetix.Vision.UI.Controls;
 /// Popup showing a 2-section grid of view tiles and window tiles.
 /// Pressing a tile closes the popup.
 /// </summary>
+[XamlCompilation(XamlCompilationOptions.Compile)]
 public partial class ViewSelectionPopup : PopupPage
 {
     private bool _sizeApplied;
+
+    public ViewSelectionPopup()
+    {
+        InitializeComponent();
+    }
 
     public ViewSelectionPopup(ViewSelectionPageViewModel viewModel)
     {
@@ -242,5 +250,86 @@ public partial class ViewSelectionPopup : PopupPage
         // Unblur and refresh previews when dismissed
         try { ServiceHelper.GetService<IMessageHub>()?.Publish(new SetVisuBlurMessage(false)); } catch { }
         try { ServiceHelper.GetService<IMessageHub>()?.Publish(new RefreshVisuPreviewsMessage()); } catch { }
+    }
+
+    /// <summary>
+    /// Builds a binding path into the indexed list, e.g. index 2 and "IsVisible" give
+    /// "ViewMenuEntries[2].IsVisible"; paths resolve against the popup's binding context.
+    /// </summary>
+    private static string EntryPath(int index, string property) =>
+        $"{nameof(ViewSelectionPageViewModel.ViewMenuEntries)}[{index}].{property}";
+
+    private static void BindEntryTile(VisualElement tile, TapGestureRecognizer openGesture, Image previewImage, int index)
+    {
+        tile.SetBinding(VisualElement.IsVisibleProperty, EntryPath(index, nameof(VisualisationViewEntry.IsVisible)));
+        // The command binds to the view model itself, not the entry; the entry's Identifier goes
+        // as the parameter so one command serves every tile.
+        openGesture.SetBinding(TapGestureRecognizer.CommandProperty, nameof(ViewSelectionPageViewModel.GoToViewCommand));
+        openGesture.SetBinding(TapGestureRecognizer.CommandParameterProperty, EntryPath(index, nameof(VisualisationViewEntry.Identifier)));
+        previewImage.SetBinding(Image.SourceProperty, EntryPath(index, nameof(VisualisationViewEntry.PreviewImage)));
+    }
+
+    private static void BindEntryCloseButton(Button closeButton, int index)
+    {
+        // Enabled state comes from the entry's IsEnabled, separate from the tile's IsVisible.
+        closeButton.SetBinding(VisualElement.IsEnabledProperty, EntryPath(index, nameof(VisualisationViewEntry.IsEnabled)));
+        closeButton.SetBinding(Button.CommandProperty, nameof(ViewSelectionPageViewModel.CloseViewCommand));
+        closeButton.SetBinding(Button.CommandParameterProperty, EntryPath(index, nameof(VisualisationViewEntry.Identifier)));
+    }
+}
+
+/// <summary>
+/// Keeps a HandledImageView's tint and preview image in step with one VisualisationViewEntry, blue
+/// while the entry is enabled.
+/// </summary>
+public class ControlViewColorBehavior : Behavior<Zenmetix.Vision.UI.Helpers.HandledImageView>
+{
+    public VisualisationViewEntry? viewModel { get; set; }
+
+    protected override void OnAttachedTo(Zenmetix.Vision.UI.Helpers.HandledImageView bindable)
+    {
+        // The entry must be set before the behavior is attached; if it is still null then, the
+        // view is never tinted or updated.
+        if (viewModel != null)
+        {
+            // Tint once at attach time, because PropertyChanged only reports later changes.
+            UpdateIsSelected(bindable, viewModel.IsEnabled);
+            viewModel.PropertyChanged += (s, e) =>
+            {
+                if (e.PropertyName == nameof(VisualisationViewEntry.IsEnabled))
+                {
+                    UpdateIsSelected(bindable, viewModel.IsEnabled);
+                }
+
+                if (e.PropertyName == nameof(VisualisationViewEntry.PreviewImage))
+                {
+                    UpdateImage(bindable, viewModel.PreviewImage);
+                }
+            };
+        }
+        base.OnAttachedTo(bindable);
+    }
+    
+    private void UpdateIsSelected(Zenmetix.Vision.UI.Helpers.HandledImageView bindable, bool isEnabled)
+    {
+        if (isEnabled)
+        {
+            bindable.Color = Color.FromArgb("#507DE0");
+        }
+        else
+        {
+            bindable.Color = (Color)Application.Current.Resources["PrimaryDarkText"];
+        }
+    }
+
+    /// <summary>
+    /// A null image leaves the previous preview in place rather than clearing it.
+    /// </summary>
+    private void UpdateImage(Zenmetix.Vision.UI.Helpers.HandledImageView bindable, ImageSource? image)
+    {
+        if (image != null)
+        {
+            bindable.Source = image;
+        }
     }
 }

@@ -260,7 +260,7 @@ public partial class BackupConfigurationPageViewModel : ConfigurationViewModelBa
         {
             // Only an authorization failure gets its own message; every other server error is
             // shown as unreachable.
-            if (e.Reason == ServerExceptionReason.NotAuthorized)
+            if (e.Reason == ServerExceptionReason.CredentialsInvalid)
             {
                 ToastService.Show(_translationProvider.GetValue("InvalidCredentials"));
             }

@@ -38,15 +38,12 @@ public partial class CreateProfilePageViewModel : ViewModelBase, IQueryAttributa
     private readonly IMessageHub _messageHub;
 
     [ObservableProperty]
-    [property: ExcludeFromCodeCoverage]
     private string _deleteProfileString = "";
 
     [ObservableProperty]
-    [property: ExcludeFromCodeCoverage]
     private bool _deleteActive;
 
     [ObservableProperty]
-    [property: ExcludeFromCodeCoverage]
     private int _selectedTabIndex;
 
     public ServerConfigurationViewModel ServerConfigurationViewModel => _serverConfigurationViewModel;

@@ -113,7 +113,7 @@ ToastService.Show(_translationProvider.GetValue("NoDeviceSelected"));
 }
 catch (ServerException ex)
 {
-if (ex.Reason == ServerExceptionReason.Authentication)
+if (ex.Reason == ServerExceptionReason.CredentialsInvalid)
 {
 ToastService.Show(_translationProvider.GetValue("InvalidCredentials"));
 }

@@ -47,9 +47,9 @@ public partial class ViewSelectionPageViewModel : ViewModelBase
         // The identifier's numeric value doubles as the list index, so entries must stay ordered
         // by identifier.
         VisualisationViewEntry menuEntry = _viewMenuEntryService.ViewMenuEntries[(int)identifier];
-        // The Menu view can always be shown; any other view is skipped while its entry is
+        // The Main view can always be shown; any other view is skipped while its entry is
         // disabled.
-        if (identifier != VisualisationWindowIdentifier.Menu && menuEntry.IsEnabled == false)
+        if (identifier != VisualisationWindowIdentifier.Main && menuEntry.IsEnabled == false)
             return;
 
         // Zoom resets only on an actual view change, so re-selecting the current view keeps its

@@ -195,7 +195,7 @@ public partial class VisualisationViewModel : ViewModelBase
         GoToMainPageEnabled = !_visuService.IsByodMode;
 
         _activeProfileId = 0;
-        ShowLoadingPageAsync(new LoadingMessage(ConnectionStatus.VisuLoading.ToString(), []));
+        ShowLoadingPageAsync(new LoadingMessage(ConnectionStatus.Initializing.ToString(), []));
         SplashImageSource = ByodService.GetDefaultSplashImage();
     }
 
@@ -209,7 +209,7 @@ public partial class VisualisationViewModel : ViewModelBase
         var newProfile = currentProfile is not null && _activeProfileId != currentProfile.Id;
         if (IsLoading || newProfile)
         {
-            ShowLoadingPageAsync(new LoadingMessage(ConnectionStatus.ProfileLoading.ToString(), []));
+            ShowLoadingPageAsync(new LoadingMessage(ConnectionStatus.LoadingProfile.ToString(), []));
         }
 
         if (!await LoadCurrentProfile())
@@ -223,7 +223,7 @@ public partial class VisualisationViewModel : ViewModelBase
         // the screen is still open.
         if (IsLoading)
         {
-            ShowLoadingPageAsync(new LoadingMessage(ConnectionStatus.VisuLoading.ToString(), []));
+            ShowLoadingPageAsync(new LoadingMessage(ConnectionStatus.Initializing.ToString(), []));
         }
     }
 
@@ -317,7 +317,7 @@ public partial class VisualisationViewModel : ViewModelBase
             {
                 // The profile is written back after the splash image loads, which keeps the stored
                 // profile in step with the new branding.
-                _ = await _configurationProfileProvider.UpdateProfileAsync(profile);
+                await _configurationProfileProvider.UpdateProfileAsync(profile);
             }
         }
         catch (Exception ex)
@@ -339,7 +339,7 @@ public partial class VisualisationViewModel : ViewModelBase
                 var profile = _configurationProfileProvider.GetCurrent();
                 if (profile is not null)
                 {
-                    _ = await _configurationProfileProvider.UpdateProfileAsync(profile);
+                    await _configurationProfileProvider.UpdateProfileAsync(profile);
                 }
             }
         }
@@ -390,8 +390,8 @@ public partial class VisualisationViewModel : ViewModelBase
             return;
         }
 
-        // Format values and details both go into the key, so "VisuLoading" with no values and
-        // "VisuLoading (x)" are logged as different states.
+        // Format values and details both go into the key, so "Initializing" with no values and
+        // "Initializing (x)" are logged as different states.
         var values = message.FormatValues.Concat(message.Details).ToArray();
         var state = values.Length == 0
             ? message.Message

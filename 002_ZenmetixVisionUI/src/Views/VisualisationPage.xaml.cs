@@ -7,6 +7,7 @@ using Microsoft.Maui.Controls;
 using Microsoft.Maui.Devices;
 using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Platform;
+#if WINDOWS
 using Microsoft.UI;
 using Microsoft.UI.Input;
 using Microsoft.UI.Windowing;
@@ -14,6 +15,7 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
+#endif
 using Zenmetix.Vision.Model.Constants;
 using Zenmetix.Vision.Model.Controls;
 using Zenmetix.Vision.Model.Messaging;
@@ -27,9 +29,12 @@ using Zenmetix.Vision.UI.ViewModels;
 using Application = Microsoft.Maui.Controls.Application;
 using Color = Microsoft.Maui.Graphics.Color;
 using Colors = Microsoft.Maui.Graphics.Colors;
+using HybridWebView = Zenmetix.Vision.Model.Controls.HybridWebView;
 using PointerEventArgs = Microsoft.Maui.Controls.PointerEventArgs;
 using TappedEventArgs = Microsoft.Maui.Controls.TappedEventArgs;
+#if WINDOWS
 using WinColor = Windows.UI.Color;
+#endif
 
 namespace Zenmetix.Vision.UI.Views;
 
@@ -69,9 +74,11 @@ public partial class VisualisationPage : ContentPage
 
     private VisualisationTitleBar? _windowsTitleBar;
     private Microsoft.Maui.Controls.Window? _captionColorWindow;
+#if WINDOWS
     private AppWindow? _presenterWatchWindow;
     private UIElement? _keyboardHost;
     private KeyEventHandler? _keyDownHandler;
+#endif
     private bool _windowsTitleBarEnabled;
     private bool _windowsChromeSetupRunning;
     private bool _desktopEdgePanelOpen;
@@ -1013,9 +1020,13 @@ public partial class VisualisationPage : ContentPage
 
     private static bool IsMousePointer(PointerEventArgs e)
     {
+#if WINDOWS
         var platformArgs = e.PlatformArgs;
 
         return platformArgs?.PointerRoutedEventArgs?.Pointer?.PointerDeviceType == PointerDeviceType.Mouse;
+#else
+        return false;
+#endif
     }
 
     private void CloseDesktopEdgePanelWhenPointerLeft(PointerEventArgs e)
@@ -1051,6 +1062,7 @@ public partial class VisualisationPage : ContentPage
     /// </summary>
     private void HookWindowsPresenterChanges()
     {
+#if WINDOWS
         if (_presenterWatchWindow is not null)
         {
             return;
@@ -1064,10 +1076,12 @@ public partial class VisualisationPage : ContentPage
 
         _presenterWatchWindow = appWindow;
         appWindow.Changed += OnWindowsAppWindowChanged;
+#endif
     }
 
     private void UnhookWindowsPresenterChanges()
     {
+#if WINDOWS
         if (_presenterWatchWindow is null)
         {
             return;
@@ -1075,8 +1089,10 @@ public partial class VisualisationPage : ContentPage
 
         _presenterWatchWindow.Changed -= OnWindowsAppWindowChanged;
         _presenterWatchWindow = null;
+#endif
     }
 
+#if WINDOWS
     private void OnWindowsAppWindowChanged(AppWindow sender, AppWindowChangedEventArgs args)
     {
         if (!args.DidPresenterChange)
@@ -1112,9 +1128,11 @@ public partial class VisualisationPage : ContentPage
             }
         });
     }
+#endif
 
     private void HookWindowsKeyboard()
     {
+#if WINDOWS
         if (_keyboardHost is not null)
         {
             return;
@@ -1132,10 +1150,12 @@ public partial class VisualisationPage : ContentPage
         // has already handled the key.
         content.AddHandler(UIElement.KeyDownEvent, _keyDownHandler, handledEventsToo: true);
         _keyboardHost = content;
+#endif
     }
 
     private void UnhookWindowsKeyboard()
     {
+#if WINDOWS
         if (_keyboardHost is null || _keyDownHandler is null)
         {
             return;
@@ -1143,8 +1163,10 @@ public partial class VisualisationPage : ContentPage
 
         _keyboardHost.RemoveHandler(UIElement.KeyDownEvent, _keyDownHandler);
         _keyboardHost = null;
+#endif
     }
 
+#if WINDOWS
     private void OnWindowsKeyDown(object sender, KeyRoutedEventArgs e)
     {
         if (e.Key != Windows.System.VirtualKey.Escape || !_isFullScreen)
@@ -1155,6 +1177,7 @@ public partial class VisualisationPage : ContentPage
         ExitFullScreenInternal();
         e.Handled = true;
     }
+#endif
 
     private void DetachWindowsTitleBar()
     {
@@ -1352,6 +1375,7 @@ public partial class VisualisationPage : ContentPage
 
     private static bool ApplyWindowsCaptionColors()
     {
+#if WINDOWS
         var captionBar = GetWindowsCaptionBar();
         if (captionBar is null)
         {
@@ -1372,10 +1396,14 @@ public partial class VisualisationPage : ContentPage
         // Inactive caption glyphs use the foreground colour at 60% alpha.
         captionBar.ButtonInactiveForegroundColor = captionForeground.WithAlpha(0.6f).ToWindowsColor();
         return true;
+#else
+        return false;
+#endif
     }
 
     private static void ResetWindowsCaptionColors()
     {
+#if WINDOWS
         var captionBar = GetWindowsCaptionBar();
         if (captionBar is null)
         {
@@ -1392,18 +1420,23 @@ public partial class VisualisationPage : ContentPage
         captionBar.ButtonHoverForegroundColor = null;
         captionBar.ButtonPressedForegroundColor = null;
         captionBar.ButtonInactiveForegroundColor = null;
+#endif
     }
 
+#if WINDOWS
     private static AppWindow? GetWindowsAppWindow()
     {
         var nativeWindow = Application.Current?.Windows.FirstOrDefault()?.Handler?.PlatformView as Microsoft.UI.Xaml.Window;
         return nativeWindow?.AppWindow;
     }
+#endif
 
+#if WINDOWS
     private static AppWindowTitleBar? GetWindowsCaptionBar()
     {
         return GetWindowsAppWindow()?.TitleBar;
     }
+#endif
 
     private static Color ResolveThemeColor(string lightKey, string darkKey)
     {
@@ -1567,6 +1600,7 @@ public partial class VisualisationPage : ContentPage
 
     private static void ApplyWindowsShellChrome()
     {
+#if WINDOWS
         var navigationView = FindShellNavigationView();
         if (navigationView is null)
         {
@@ -1581,10 +1615,12 @@ public partial class VisualisationPage : ContentPage
         navigationView.CompactPaneLength = 0;
         navigationView.OpenPaneLength = 0;
         navigationView.IsBackButtonVisible = NavigationViewBackButtonVisible.Collapsed;
+#endif
     }
 
     private static void RestoreWindowsShellBackButton()
     {
+#if WINDOWS
         var navigationView = FindShellNavigationView();
         if (navigationView is null)
         {
@@ -1592,14 +1628,18 @@ public partial class VisualisationPage : ContentPage
         }
 
         navigationView.IsBackButtonVisible = NavigationViewBackButtonVisible.Auto;
+#endif
     }
 
+#if WINDOWS
     private static NavigationView? FindShellNavigationView()
     {
         var nativeWindow = Application.Current?.Windows.FirstOrDefault()?.Handler?.PlatformView as Microsoft.UI.Xaml.Window;
         return FindNavigationView(nativeWindow?.Content);
     }
+#endif
 
+#if WINDOWS
     /// <summary>
     /// The search is depth-first, and the first NavigationView found is returned.
     /// </summary>
@@ -1627,6 +1667,7 @@ public partial class VisualisationPage : ContentPage
 
         return null;
     }
+#endif
 
     private static double EdgePanelBaseWidth =>
         DeviceInfo.Current.Idiom == DeviceIdiom.Tablet

@@ -2,8 +2,6 @@ using System.Web;
 using Microsoft.Extensions.Logging;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
-using Zenmetix.Vision.UI.Models;
-using UITexts = Zenmetix.Vision.UI.Localization.Texts;
 
 namespace Zenmetix.Vision.UI.Controls.Flyouts;
 

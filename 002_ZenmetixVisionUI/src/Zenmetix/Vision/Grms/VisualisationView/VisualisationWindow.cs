@@ -1,8 +1,6 @@
-using Zenmetix.Vision.Grms.Helpers;
 using Zenmetix.Vision.UI.Views;
 using System;
 using System.Net;
-using static Zenmetix.Vision.Grms.Helpers.TypeHelper;
 
 namespace Zenmetix.Vision.Grms.VisualisationView
 {
