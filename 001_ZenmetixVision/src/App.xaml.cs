@@ -180,7 +180,7 @@ public partial class App : Application
             // Show loading indicator
             await MopupService.Instance.PushAsync(new LoadingIndicatorPopup());
 
-            var profile = await _byodService.LoadProfileFromAppLink(uri);
+            var profile = await _byodService.LoadProfileFromAppLink(uri, true);
 
             if (profile != null)
             {
@@ -193,7 +193,7 @@ public partial class App : Application
                 ToastService.Show(_translationProvider.GetValue("ProfileLoadError"));
                 
                 // Navigate to profile selection
-                await Shell.Current.GoToAsync($"//{nameof(Pages.MainPage)}");
+                await Shell.Current.GoToAsync($"//{nameof(MainPage)}");
             }
         }
         catch (Exception ex)

@@ -17,7 +17,11 @@ using Zenmetix.Vision.Model.Security;
 using Zenmetix.Vision.Model.Server;
 using Zenmetix.Vision.Model.Services;
 using Zenmetix.Vision.Model.Settings;
+#if WINDOWS
 using Zenmetix.Vision.Zenmetix_Vision_XamlTypeInfo;
+#else
+using HeadlessPlatform;
+#endif
  
 namespace Zenmetix.Vision;
 
@@ -61,8 +65,13 @@ public static class MauiProgram
                })
                .ConfigureMauiHandlers(handlers =>
                {
+#if WINDOWS
                    handlers.AddHandler<Model.Controls.HybridWebView, Model.Platforms.Windows.Handlers.HybridWebViewHandler>();
+#endif
                })
+#if !WINDOWS
+               .UseHeadlessPlatform()
+#endif
                .RegisterServices()
                .RegisterViewModels()
                .RegisterViews();
@@ -83,6 +92,7 @@ public static class MauiProgram
         // services. It is only usable after Build.
         ServiceHelper.Initialize(app.Services);
 
+#if WINDOWS
         // Prevent the White border around editbox on dark theme
         // Microsoft/.Net6/Microsoft/.Net7 (https://github.com/dotnet/maui/issues/5474#issuecomment-1729595701)
         EntryHandler.Mapper.AppendToMapping("Borderless", (handler, view) =>
@@ -101,6 +111,7 @@ public static class MauiProgram
             handler.PlatformView.Padding = new Microsoft.UI.Xaml.Thickness(0);
             handler.PlatformView.CornerRadius = new Microsoft.UI.Xaml.CornerRadius(0);
         });
+#endif
 
         return app;
     }
@@ -167,9 +178,13 @@ public static class MauiProgram
 
         mauiAppBuilder.Services.AddSingleton<IVersionService, Model.Platforms.Windows.Runtime.VersionService>();
         mauiAppBuilder.Services.AddSingleton<ICredentialProvider, CredentialProvider>();
+#if WINDOWS
         mauiAppBuilder.Services.AddSingleton<ICertificateStore, Model.Platforms.Windows.Security.CertificateStore>();
+#endif
         mauiAppBuilder.Services.AddSingleton<ICertificateTrustService, CertificateTrustService>();
+#if WINDOWS
         mauiAppBuilder.Services.AddSingleton<IWebCacheService, Model.Platforms.Windows.Security.WebCacheService>();
+#endif
         mauiAppBuilder.Services.AddSingleton<IServerGateway, HttpServerGateway>();
         mauiAppBuilder.Services.AddSingleton<ISettingsStore, ApplicationSettingsStore>();
         mauiAppBuilder.Services.AddSingleton<IDialogService, DialogService>();
@@ -188,7 +203,9 @@ public static class MauiProgram
         // one popup stack.
         mauiAppBuilder.Services.AddSingleton<Mopups.Interfaces.IPopupNavigation>(Mopups.Services.MopupService.Instance);
         mauiAppBuilder.Services.AddSingleton<Model.Services.IHttpClientFactory, Zenmetix.Vision.Model.Platforms.Windows.HttpClient.HttpClientFactory>();
+#if WINDOWS
         mauiAppBuilder.Services.AddSingleton<IFullScreenService, Zenmetix.Vision.Platforms.Windows.FullScreenService>();
+#endif
         mauiAppBuilder.Services.AddSingleton<ILogFolderService, Model.Platforms.Windows.Diagnostics.LogFolderService>();
         
         return mauiAppBuilder;
