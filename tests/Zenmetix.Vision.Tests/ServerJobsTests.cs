@@ -26,7 +26,7 @@ public class ServerJobsTests
     {
         await using var server = await VisuServerHost.StartAsync();
         var url = server.Url;
-        var gateway = ModelServices.Build(url).GetRequiredService<IServerGateway>();
+        var gateway = (await TestApp.Get()).Get<IServerGateway>();
         Task<ServerHealthCheckService.HealthCheckResult> Health() => gateway.CheckHealthAsync("", url, 1, new());
 
         await gateway.PingWebVisu(url, 5);
@@ -49,7 +49,7 @@ public class ServerJobsTests
     {
         await using var main = await VisuServerHost.StartAsync();
         await using var backup = await VisuServerHost.StartAsync();
-        var healthCheck = ModelServices.Build(main.Url).GetRequiredService<IServerHealthCheckService>();
+        var healthCheck = ActivatorUtilities.CreateInstance<ServerHealthCheckService>((await TestApp.Get()).Services);
         var profile = Profile(main.Url);
         profile.IsBackupServerEnabled = true;
         profile.BackupServerHost = new Uri(backup.Url).Host;
@@ -78,7 +78,7 @@ public class ServerJobsTests
     public async Task DeviceDiscoveryAndMainBackupConfigurationNeedTheDeviceCredentials()
     {
         await using var server = await VisuServerHost.StartAsync();
-        var gateway = ModelServices.Build(server.Url).GetRequiredService<IServerGateway>();
+        var gateway = (await TestApp.Get()).Get<IServerGateway>();
 
         Assert.Equal(["Line1", "Line2"], await gateway.GetDevicesAsync(server.Url, 5, "admin", "visu-admin"));
         var config = await gateway.GetMainBackupConfigAsync(server.Url, 5, "admin", "visu-admin");
@@ -92,9 +92,9 @@ public class ServerJobsTests
     public async Task LoginGivesASessionThatReceivesClientParametersAndPageUnloads()
     {
         await using var server = await VisuServerHost.StartAsync();
-        var services = ModelServices.Build(server.Url);
-        var auth = services.GetRequiredService<IAuthenticationService>();
-        var gateway = services.GetRequiredService<IServerGateway>();
+        var app = await TestApp.Get();
+        var auth = ActivatorUtilities.CreateInstance<AuthenticationService>(app.Services);
+        var gateway = app.Get<IServerGateway>();
 
         var rejected = await auth.PerformLoginAsync(Profile(server.Url, "wrong"), ServerType.MainServer, 1280, 720);
         Assert.Equal(LoginOutcome.Rejected, rejected.Outcome);
@@ -118,14 +118,16 @@ public class ServerJobsTests
     public async Task ProfileIsLoadedFromAnAccessKeyLinkWithItsLogo()
     {
         await using var server = await VisuServerHost.StartAsync();
-        var services = ModelServices.Build(server.Url);
-        var byod = services.GetRequiredService<ByodService>();
+        var app = await TestApp.Get();
+        app.UseProfileServer(server.Url);
+        var byod = app.Get<ByodService>();
 
         var profile = await byod.LoadProfileFromQrCode(new Uri($"{server.Url}/?accessKey=LINE1-GUEST&env=dev"));
 
         Assert.Equal(("Line 1 (guest)", "LINE1-GUEST", new Uri(server.Url).Port), (profile.Name, profile.AccessKey, profile.MainServerPort));
-        Assert.Same(profile, services.GetRequiredService<Model.Configuration.IConfigurationProfileProvider>().GetCurrent());
+        Assert.Same(profile, app.Get<Model.Configuration.IConfigurationProfileProvider>().GetCurrent());
         await byod.GetSplashImageSource();
         Assert.Equal(Convert.FromBase64String(server.Data.Images["logo.png"]), profile.ByodLogo);
+        app.UseProfileServer(app.Server.Url);
     }
 }
