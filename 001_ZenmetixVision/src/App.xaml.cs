@@ -175,10 +175,11 @@ public partial class App : Application
 
     protected override async void OnAppLinkRequestReceived(Uri uri)
     {
+        var loadingIndicator = new LoadingIndicatorPopup();
         try
         {
             // Show loading indicator
-            await MopupService.Instance.PushAsync(new LoadingIndicatorPopup());
+            await MopupService.Instance.PushAsync(loadingIndicator);
 
             var profile = await _byodService.LoadProfileFromAppLink(uri, true);
 
@@ -203,8 +204,12 @@ public partial class App : Application
         }
         finally
         {
-            // Hide loading indicator
-            await MopupService.Instance.PopAsync();
+            // Hide loading indicator, unless the opened visualisation has closed the popups already;
+            // a toast shown meanwhile may be on top of it.
+            if (MopupService.Instance.PopupStack.Contains(loadingIndicator))
+            {
+                await MopupService.Instance.RemovePageAsync(loadingIndicator);
+            }
         }
     }
 }

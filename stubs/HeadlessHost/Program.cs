@@ -2,7 +2,8 @@
 // headless: installs the Essentials, starts the UI thread, builds the app with its own
 // MauiProgram.CreateMauiApp() on that thread, creates the application and its window, prints the
 // window title and each page the shell shows, and runs until standard input closes or Ctrl+C.
-// Lines typed on standard input answer the app's dialogs.
+// Lines typed on standard input answer the app's dialogs. A link given as the first argument is
+// delivered to the app as an app link, as the platform does when the app is opened with a link.
 using HeadlessPlatform;
 
 Headless.InstallEssentials(null, typeof(Zenmetix.Vision.MauiProgram).Assembly);
@@ -22,6 +23,8 @@ await Headless.RunOnUiThreadAsync(() =>
     foreach (var page in app.ShownPages)
         PrintPage(page);
     app.PageShown += PrintPage;
+    if (args.Length > 0 && Uri.TryCreate(args[0], UriKind.Absolute, out var link))
+        ((Application)app.Application).SendOnAppLinkRequestReceived(link);
 });
 
 var stop = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);

@@ -3,8 +3,9 @@
 // the app's cookies copied in first, and reports navigation to the app's own code as the Windows
 // handler does: links of the app's own scheme and new-window requests go to IHandleUrlService, an
 // unrequested jump to the login page asks for a new login, a completed navigation publishes
-// VisualisationLoadedMessage, certificate errors go through the app's trust service. Scripts are
-// recorded, not run; their result is null.
+// VisualisationLoadedMessage, certificate errors go through the app's trust service; the view's reload,
+// clear-cache and remove-certificates actions act on the browser. Scripts are recorded, not run; their
+// result is null.
 using System.Net;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
@@ -53,6 +54,8 @@ public class HeadlessWebViewHandler : ViewHandler<IHybridWebView, HeadlessBrowse
         VirtualView.SourceChanged += OnSourceChanged;
         VirtualView.RequestEvaluateJavaScript += OnRequestEvaluateJavaScript;
         VirtualView.SetRemoveCertificatesAction(HeadlessBrowser.ClearCertificateDecisions);
+        VirtualView.SetReloadAction(platformView.Reload);
+        VirtualView.SetClearCacheAction(HeadlessBrowser.ClearBrowsingData);
         MauiContext?.Services.GetService<IWebCacheService>()?.RegisterNativeWebView(platformView);
     }
 

@@ -5,6 +5,7 @@
 using System.Collections.Concurrent;
 using System.Net;
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -89,6 +90,9 @@ public static class VisuServerHost
 
     private static async Task<RunningVisuServer> StartAsync(WebApplicationBuilder builder, string? dataFile)
     {
+        // An https:// address is served with a self-signed certificate made at start, which the
+        // client does not know, as a device's own certificate.
+        builder.WebHost.ConfigureKestrel(kestrel => kestrel.ConfigureHttpsDefaults(https => https.ServerCertificate = SelfSignedCertificate()));
         var data = VisuData.Load(dataFile);
         var app = builder.Build();
         var server = new RunningVisuServer(app, data, dataFile);
@@ -126,6 +130,11 @@ public static class VisuServerHost
 
         // PingWebVisu: any answer counts; the body is not read.
         app.MapGet("/visuapi/state/active", () => Results.Json(data.Active, WriteOptions));
+
+        // The server check of the profile page (ServerConfigurationViewModel): only the status code
+        // is read, a success while the server is active.
+        app.MapGet("/visuapi/state/isStarted", () =>
+            data.Active ? Results.Json(true, WriteOptions) : Results.StatusCode(StatusCodes.Status503ServiceUnavailable));
 
         // CheckHealthAsync: ServerState {Active, Version}; sesstok is optional.
         app.MapGet("/visuapi/state/visustate", () =>
@@ -332,6 +341,18 @@ public static class VisuServerHost
         }
 
         return Walk(node)!;
+    }
+
+    private static X509Certificate2 SelfSignedCertificate()
+    {
+        using var key = RSA.Create(2048);
+        var request = new CertificateRequest("CN=VisuServer", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        var names = new SubjectAlternativeNameBuilder();
+        names.AddIpAddress(IPAddress.Loopback);
+        names.AddDnsName("localhost");
+        request.CertificateExtensions.Add(names.Build());
+        using var certificate = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
+        return X509CertificateLoader.LoadPkcs12(certificate.Export(X509ContentType.Pfx), null);
     }
 
     private static string NewToken() => Convert.ToHexString(RandomNumberGenerator.GetBytes(16)).ToLowerInvariant();

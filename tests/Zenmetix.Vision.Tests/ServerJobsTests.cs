@@ -129,5 +129,7 @@ public class ServerJobsTests
         await byod.GetSplashImageSource();
         Assert.Equal(Convert.FromBase64String(server.Data.Images["logo.png"]), profile.ByodLogo);
         app.UseProfileServer(app.Server.Url);
+        // Out of the guest (BYOD) mode again, as the app leaves it, for the tests that follow.
+        await app.OnUi(app.Get<VisuService>().ResetByodMode);
     }
 }

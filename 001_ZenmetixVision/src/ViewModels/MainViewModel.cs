@@ -112,6 +112,13 @@ public partial class MainViewModel : ViewModelBase, IQueryAttributable
     /// </summary>
     private async void PopupNavigationOnPopped(object? sender, PopupNavigationEventArgs e)
     {
+        // Other popups closing meanwhile (a toast leaving the popup stack) leave the guarded
+        // action waiting for the password popup.
+        if (e.Page is not PasswordPopupPage)
+        {
+            return;
+        }
+
         try
         {
             if (e.Page is PasswordPopupPage puw)
@@ -158,8 +165,8 @@ public partial class MainViewModel : ViewModelBase, IQueryAttributable
         }
         finally
         {
-            // Every flag is reset and the handler removed after each popup, so the next protected
-            // action starts clean and the handler never stays subscribed twice.
+            // Every flag is reset and the handler removed after each password popup, so the next
+            // protected action starts clean and the handler never stays subscribed twice.
             _edit = false;
             _scanQrCode = false;
             _createProfile = false;

@@ -100,10 +100,9 @@ public partial class BarcodeReaderViewModel : ViewModelBase, IQueryAttributable
             var result = barcodeResults[0];
             
             // Validate the results - we're only looking for QR codes with the access key
-            var uri = new Uri(barcodeResults[0].DisplayValue ?? string.Empty);
-            // A value without a scheme makes the Uri constructor throw, which lands in the outer
-            // catch and shows its message as a toast.
-            var query = System.Web.HttpUtility.ParseQueryString(uri.Query);
+            // A value that is no absolute URI counts as a code without an access key.
+            Uri.TryCreate(barcodeResults[0].DisplayValue, UriKind.Absolute, out var uri);
+            var query = System.Web.HttpUtility.ParseQueryString(uri?.Query ?? string.Empty);
             var accessKey = query["accessKey"];
             
             if (string.IsNullOrEmpty(accessKey))

@@ -73,7 +73,7 @@ public partial class ServerConfigurationViewModel(ITranslationProvider translati
     /// </summary>
     /// <remarks>The value must be between 1 and 600 seconds.</remarks>
     [Required(ErrorMessage = "ServerTimeoutRequired")]
-    [Range(1, 600, ErrorMessage = "ServerTimeoutRange")]
+    [Range(1, 600, ErrorMessage = "ServerTimeout")]
     [ObservableProperty]
     public partial int? MainServerTimeout { get; set; }
 
@@ -179,7 +179,7 @@ public partial class ServerConfigurationViewModel(ITranslationProvider translati
                 // different message from the exception path below.
                 if (!response.IsSuccessStatusCode)
                 {
-                    ToastService.Show(_translationProvider.GetValue("NoQualaToServer"));
+                    ToastService.Show(_translationProvider.GetValue("ServerNotActive"));
                 }
                 else
                 {

@@ -129,6 +129,8 @@ public partial class SettingsViewModel : ViewModelBase, IQueryAttributable
         // settings that were already saved.
         RepeatPassword = Password;
         ZoomEnabled = settings.EnableZoom;
+        // The stored theme, not the platform's: its change handler applies it again.
+        SelectedThemeIndex = (int)settings.Theme;
         ProtectionEnabled = settings.IsProtectionEnabled;
         AcceptUnknownCertificates = settings.AcceptUnknownCertificates;
 

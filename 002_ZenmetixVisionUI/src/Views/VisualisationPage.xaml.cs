@@ -339,6 +339,13 @@ public partial class VisualisationPage : ContentPage
 
         _lastDispatchedWidth = Width;
         _lastDispatchedHeight = Height;
+        // The page's size is the viewport: the view model sizes the web views to it and sends it
+        // to the server (login size and client parameters).
+        if (BindingContext is VisualisationViewModel vm)
+        {
+            vm.ViewPortWidth = (int)Width;
+            vm.ViewPortHeight = (int)Height;
+        }
         DispatchWebViewResize();
     }
 

@@ -113,6 +113,7 @@ public class HybridWebView : WebView, Interfaces.IHybridWebView
         MessageHub.Subscribe<RemoveCertificatesMessage>(ForceRemoveCertificates);
         MessageHub.Subscribe<ZoomSettingChangedMessage>(OnZoomSettingChanged);
         MessageHub.Subscribe<ResetZoomMessage>(OnResetZoomRequested);
+        MessageHub.Subscribe<ReloadMessage>(_ => MainThread.BeginInvokeOnMainThread(() => ReloadAction?.Invoke()));
 
         ConfigurationProfileProvider = ServiceHelper.GetService<IConfigurationProfileProvider>();
         PwdNavigationService = ServiceHelper.GetService<IPwdNavigationService>();

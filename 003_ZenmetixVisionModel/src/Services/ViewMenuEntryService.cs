@@ -156,7 +156,7 @@ public class ViewMenuEntryService : BindableBase, IViewMenuEntryService
         try
         {
             // Exit early if we are not logged in.
-            if (_authenticationService.SessionToken == null)
+            if (string.IsNullOrEmpty(_authenticationService.SessionToken))
             {
                 return;
             }

@@ -691,7 +691,6 @@ public partial class VisuService : ObservableObject
         // anyway.
         _viewsBelongToLostSession = false;
         _lastLoginConnectionStatus = null;
-        await _serverHealthCheckService.StopHealthCheckAsync();
         var profile = _configurationProfileProvider.GetCurrent();
         if (profile != null)
         {
@@ -700,6 +699,9 @@ public partial class VisuService : ObservableObject
             // remove viewMenu
             await _viewMenuEntryService.ResetViewMenus();
         }
+
+        // Stopped after the views are unloaded, which go to the active (main or backup) server.
+        await _serverHealthCheckService.StopHealthCheckAsync();
 
         // clear session
         _authenticationService.ResetSessionToken();

@@ -708,6 +708,8 @@ namespace Zenmetix.Vision.Model.Platforms.Windows.Handlers
                 }
                 catch { }
             });
+            VirtualView.SetReloadAction(() => platformView.CoreWebView2?.Reload());
+            VirtualView.SetClearCacheAction(() => _ = platformView.CoreWebView2?.Profile.ClearBrowsingDataAsync());
 
             // Register the native WebView with the web cache service.
             MauiContext?.Services.GetService<IWebCacheService>()?.RegisterNativeWebView(platformView);
