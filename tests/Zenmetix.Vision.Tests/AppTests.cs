@@ -2,7 +2,6 @@ using CameraScanner.Maui;
 using HeadlessPlatform;
 using Mopups.Services;
 using Zenmetix.Vision.Model.Configuration;
-using Zenmetix.Vision.Model.Localization;
 using Zenmetix.Vision.Model.Services;
 using Zenmetix.Vision.Model.Settings;
 using Zenmetix.Vision.UI.Controls;
@@ -15,8 +14,6 @@ namespace Zenmetix.Vision.Tests;
 /// <summary>The app's start, pages and view models as MauiProgram joins them, on the headless platform.</summary>
 public class AppTests
 {
-    private static string Text(TestApp app, string key) => app.Get<ITranslationProvider>().GetValue(key);
-
     [Fact]
     public async Task FirstStartAfterAnUpdateStoresTheVersionAndOpensTheAutoStartProfile()
     {
@@ -107,7 +104,7 @@ public class AppTests
         await app.OnUi(((IButtonController)confirm).SendClicked);
         var error = popup.FindByName<Label>("ErrorLabel");
         await TestApp.Until(() => error.IsVisible, "the error");
-        Assert.Equal(Text(app, "PasswordWrong"), error.Text);
+        Assert.Equal(app.Text("PasswordWrong"), error.Text);
         Assert.Contains(popup, MopupService.Instance.PopupStack);
 
         await app.OnUi(() => entry.Password = "secret");
@@ -143,8 +140,8 @@ public class AppTests
 
         var empty = await Fill(name, "");
         await app.OnUi(() => empty.SaveProfileCommand.ExecuteAsync(null));
-        Assert.Equal(Text(app, "ServerRequired"), empty.ServerConfigurationViewModel.MainServerHostError);
-        await TestApp.Until(() => app.ToastShown(Text(app, "SaveValidationErrors")), "the validation toast");
+        Assert.Equal(app.Text("ServerRequired"), empty.ServerConfigurationViewModel.MainServerHostError);
+        await TestApp.Until(() => app.ToastShown(app.Text("SaveValidationErrors")), "the validation toast");
         Assert.DoesNotContain(provider.Profiles, p => p.Name == name);
 
         await app.OnUi(() => Fill(name, "line1.local").ContinueWith(t => t.Result.SaveProfileCommand.ExecuteAsync(null)).Unwrap());
@@ -152,7 +149,7 @@ public class AppTests
 
         var duplicate = await Fill(name, "line2.local");
         await app.OnUi(() => duplicate.SaveProfileCommand.ExecuteAsync(null));
-        await TestApp.Until(() => app.ToastShown(Text(app, "ProfileNameExists")), "the duplicate name toast");
+        await TestApp.Until(() => app.ToastShown(app.Text("ProfileNameExists")), "the duplicate name toast");
         Assert.Single(provider.Profiles, p => p.Name == name);
     }
 
@@ -168,7 +165,7 @@ public class AppTests
 
         File.AppendAllText(CameraView.InputFile, "http://line1.local/visu.html?viewid=Main\n");
 
-        await TestApp.Until(() => app.ToastShown(Text(app, "InvalidQrCode")), "the invalid code message");
+        await TestApp.Until(() => app.ToastShown(app.Text("InvalidQrCode")), "the invalid code message");
         await app.GoToAsync("..");
     }
 }

@@ -7,7 +7,6 @@ using Mopups.Services;
 using VisuServer;
 using Zenmetix.Vision.Model.Configuration;
 using Zenmetix.Vision.Model.Helpers;
-using Zenmetix.Vision.Model.Localization;
 using Zenmetix.Vision.Model.Logging;
 using Zenmetix.Vision.Model.Models;
 using Zenmetix.Vision.Model.Security;
@@ -34,8 +33,6 @@ public class ProfileJobsTests
 
         return app;
     }
-
-    private static string Text(TestApp app, string key) => app.Get<ITranslationProvider>().GetValue(key);
 
     private static Task Click(TestApp app, Button button) => app.OnUi(((IButtonController)button).SendClicked);
 
@@ -135,7 +132,7 @@ public class ProfileJobsTests
         try
         {
             var page = await OpenCreateProfilePage(app);
-            Assert.Equal(Text(app, "ProfileCreate"), page.Title);
+            Assert.Equal(app.Text("ProfileCreate"), page.Title);
 
             // Server tab: an empty host and an out-of-range timeout are shown at their fields.
             var server = page.ServerConfigurationViewModel;
@@ -147,20 +144,20 @@ public class ProfileJobsTests
                 server.MainServerTimeout = 601;
                 server.MainServerLoginTimeout = 30;
             });
-            Assert.Equal(Text(app, "ServerRequired"), server.MainServerHostError);
-            Assert.Equal(Text(app, "ServerTimeout"), server.MainServerTimeoutError);
+            Assert.Equal(app.Text("ServerRequired"), server.MainServerHostError);
+            Assert.Equal(app.Text("ServerTimeout"), server.MainServerTimeoutError);
             await app.OnUi(() => page.SaveProfileCommand.ExecuteAsync(null));
-            await TestApp.Until(() => app.ToastShown(Text(app, "SaveValidationErrors")), "the validation toast");
+            await TestApp.Until(() => app.ToastShown(app.Text("SaveValidationErrors")), "the validation toast");
             await app.OnUi(() => (server.MainServerHost, server.MainServerTimeout) = ("127.0.0.1", 5));
             Assert.Equal("", server.MainServerTimeoutError);
             await app.OnUi(() => server.CheckServerConfigurationCommand.ExecuteAsync(null));
-            await TestApp.Until(() => app.ToastShown(Text(app, "ServerReachable")), "the server check toast");
+            await TestApp.Until(() => app.ToastShown(app.Text("ServerReachable")), "the server check toast");
             await using (var inactive = await VisuServerHost.StartAsync())
             {
                 inactive.Data.Active = false;
                 await app.OnUi(() => server.MainServerPort = new Uri(inactive.Url).Port);
                 await app.OnUi(() => server.CheckServerConfigurationCommand.ExecuteAsync(null));
-                await TestApp.Until(() => app.ToastShown(Text(app, "ServerNotActive")), "the inactive server toast");
+                await TestApp.Until(() => app.ToastShown(app.Text("ServerNotActive")), "the inactive server toast");
                 await app.OnUi(() => server.MainServerPort = port);
             }
 
@@ -169,7 +166,7 @@ public class ProfileJobsTests
             var device = page.DeviceConfigurationPageViewModel;
             await app.OnUi(() => (device.DeviceUsername, device.DevicePassword) = ("operator", "op-1234"));
             var discovery = app.OnUi(() => device.DiscoverDevicesCommand.ExecuteAsync(null));
-            var sheet = await Dialog(Text(app, "Devices") + ":");
+            var sheet = await Dialog(app.Text("Devices") + ":");
             Assert.Equal(["Line1", "Line2"], sheet.Buttons.Where(b => b != sheet.Cancel));
             HeadlessDialogs.Answer("Line2");
             await discovery;
@@ -189,7 +186,7 @@ public class ProfileJobsTests
 
             await app.OnUi(() => page.SaveProfileCommand.ExecuteAsync(null));
             await Shown<MainPage>(app);
-            await TestApp.Until(() => app.ToastShown(Text(app, "ProfileSaved")), "the saved toast");
+            await TestApp.Until(() => app.ToastShown(app.Text("ProfileSaved")), "the saved toast");
             var saved = Assert.Single(provider.Profiles, p => p.Name == name);
             Assert.Equal(("127.0.0.1", port, 5, 30), (saved.MainServerHost, saved.MainServerPort, saved.MainServerTimeout, saved.MainServerLoginTimeout));
             Assert.Equal(("Line2", "operator", "op-1234"), (saved.DeviceName, saved.DeviceUsername, saved.DevicePassword));
@@ -207,16 +204,16 @@ public class ProfileJobsTests
             await app.OnUi(() => page.SelectTabCommand.Execute("1"));
             await app.OnUi(() => (page.DeviceConfigurationPageViewModel.DeviceName, page.DeviceConfigurationPageViewModel.DeviceUsername, page.DeviceConfigurationPageViewModel.DevicePassword) = ("Line1", "operator", "op-1234"));
             await app.OnUi(() => page.SaveProfileCommand.ExecuteAsync(null));
-            await TestApp.Until(() => app.ToastShown(Text(app, "ProfileNameExists")), "the duplicate name toast");
+            await TestApp.Until(() => app.ToastShown(app.Text("ProfileNameExists")), "the duplicate name toast");
             Assert.Single(provider.Profiles, p => p.Name == name);
 
-            foreach (var answer in new[] { Text(app, "No"), Text(app, "Yes") })
+            foreach (var answer in new[] { app.Text("No"), app.Text("Yes") })
             {
                 var cancel = app.OnUi(() => page.CancelCommand.ExecuteAsync(null));
-                Assert.Equal(Text(app, "DiscardChangesContent"), (await Dialog(Text(app, "DiscardChangesTitle"))).Message);
+                Assert.Equal(app.Text("DiscardChangesContent"), (await Dialog(app.Text("DiscardChangesTitle"))).Message);
                 HeadlessDialogs.Answer(answer);
                 await cancel;
-                Assert.Equal(answer == Text(app, "No"), app.Host.CurrentPage is CreateProfilePage);
+                Assert.Equal(answer == app.Text("No"), app.Host.CurrentPage is CreateProfilePage);
             }
 
             await Shown<MainPage>(app);
@@ -249,7 +246,7 @@ public class ProfileJobsTests
             var profile = provider.Profiles.Single(p => p.Name == "Edit " + tag);
             await app.OnUi(() => list.EditProfileCommand.ExecuteAsync(profile));
             var page = (CreateProfilePageViewModel)(await Shown<CreateProfilePage>(app)).BindingContext;
-            Assert.Equal((Text(app, "ProfileEdit"), true), (page.Title, page.DeleteActive));
+            Assert.Equal((app.Text("ProfileEdit"), true), (page.Title, page.DeleteActive));
             Assert.Equal((profile.Name, profile.MainServerHost, profile.MainServerPort), (page.ServerConfigurationViewModel.ProfileName, page.ServerConfigurationViewModel.MainServerHost, page.ServerConfigurationViewModel.MainServerPort));
             await app.OnUi(() => page.SelectTabCommand.Execute("1"));
             Assert.Equal(("Line1", "operator"), (page.DeviceConfigurationPageViewModel.DeviceName, page.DeviceConfigurationPageViewModel.DeviceUsername));
@@ -260,7 +257,7 @@ public class ProfileJobsTests
             await app.OnUi(() => page.ServerConfigurationViewModel.ProfileName = "Edited " + tag);
             await app.OnUi(() => page.SaveProfileCommand.ExecuteAsync(null));
             await Shown<MainPage>(app);
-            await TestApp.Until(() => app.ToastShown(Text(app, "ProfileSaved")), "the saved toast");
+            await TestApp.Until(() => app.ToastShown(app.Text("ProfileSaved")), "the saved toast");
             var edited = Assert.Single(list.Profiles, p => p.Id == profile.Id);
             Assert.Equal(("Edited " + tag, "Line2"), (edited.Name, edited.DeviceName));
             Assert.Contains(edited, list.DisplayItems);
@@ -270,7 +267,7 @@ public class ProfileJobsTests
             page = (CreateProfilePageViewModel)(await Shown<CreateProfilePage>(app)).BindingContext;
             await app.OnUi(() => page.DeleteProfileCommand.ExecuteAsync(null));
             await Shown<MainPage>(app);
-            await TestApp.Until(() => app.ToastShown(Text(app, "ProfileDeleted")), "the deleted toast");
+            await TestApp.Until(() => app.ToastShown(app.Text("ProfileDeleted")), "the deleted toast");
             Assert.DoesNotContain(provider.Profiles, p => p.Id == profile.Id);
 
             // Deleted from the list's edit mode, which then ends.
@@ -300,7 +297,7 @@ public class ProfileJobsTests
             await app.GoToAsync("//MainPage");
             var view = await app.OnUi(() => ((MainPage)app.Host.CurrentPage!).FindByName<ProfileManagementView>("ProfileManagement"));
             await app.OnUi(() => list.IsListView = true);
-            Label Hint() => view.GetVisualTreeDescendants().OfType<Label>().Single(l => l.BindingContext == profile && l.Text == Text(app, "AutoStartProfileHint"));
+            Label Hint() => view.GetVisualTreeDescendants().OfType<Label>().Single(l => l.BindingContext == profile && l.Text == app.Text("AutoStartProfileHint"));
 
             await app.OnUi(() => app.Get<MainViewModel>().EditProfileCommand.ExecuteAsync(null));
             await app.OnUi(() => list.ToggleAutoStartCommand.Execute(profile));
@@ -334,11 +331,11 @@ public class ProfileJobsTests
             {
                 await app.OnUi(() => (settings.ProtectionEnabled, settings.Password, settings.RepeatPassword) = (true, password, repeat));
                 await app.OnUi(() => settings.SaveSettingsCommand.ExecuteAsync(null));
-                Assert.Equal(Text(app, error), settings.RepeatPasswordError);
+                Assert.Equal(app.Text(error), settings.RepeatPasswordError);
                 Assert.False(store.Get().IsProtectionEnabled);
             }
 
-            await TestApp.Until(() => app.ToastShown(Text(app, "SaveValidationErrorsSettings")), "the validation toast");
+            await TestApp.Until(() => app.ToastShown(app.Text("SaveValidationErrorsSettings")), "the validation toast");
             await app.OnUi(() => (settings.Password, settings.RepeatPassword) = ("pw-1", "pw-1"));
             await app.OnUi(() => settings.SaveSettingsCommand.ExecuteAsync(null));
             await Shown<MainPage>(app);
@@ -393,14 +390,14 @@ public class ProfileJobsTests
             View Swatch(string hex) => picker.GetVisualTreeDescendants().OfType<View>().Single(v => v.GestureRecognizers.OfType<TapGestureRecognizer>().Any(t => Equals(t.CommandParameter, hex)));
             await Tap(app, Swatch("#D9817B"));
             await Tap(app, Swatch("#000000"));
-            await Click(app, picker.GetVisualTreeDescendants().OfType<Button>().Single(b => b.Text == Text(app, "Ok")));
+            await Click(app, picker.GetVisualTreeDescendants().OfType<Button>().Single(b => b.Text == app.Text("Ok")));
             await TestApp.Until(() => settings.AppColorHex == "#D9817B", "the picked colour");
             Assert.DoesNotContain(picker, MopupService.Instance.PopupStack);
 
             await app.OnUi(() => (settings.SelectedThemeIndex, settings.ZoomEnabled, settings.AcceptUnknownCertificates) = (2, true, false));
             await app.OnUi(() => settings.SaveSettingsCommand.ExecuteAsync(null));
             await Shown<MainPage>(app);
-            await TestApp.Until(() => app.ToastShown(Text(app, "SettingsSaved")), "the saved toast");
+            await TestApp.Until(() => app.ToastShown(app.Text("SettingsSaved")), "the saved toast");
             var saved = store.Get();
             Assert.Equal((AppTheme.Dark, true, false, "#D9817B", "#000000"), (saved.Theme, saved.EnableZoom, saved.AcceptUnknownCertificates, saved.PrimaryColor, saved.FontColorHex));
             var resources = Application.Current!.Resources;
@@ -411,10 +408,10 @@ public class ProfileJobsTests
             await certificates.SaveCertificate("line1.local", "AB12");
             settings = await OpenSettings(app);
             await app.OnUi(() => settings.RemoveCertificatesCommand.ExecuteAsync(null));
-            await TestApp.Until(() => app.ToastShown(Text(app, "CertificatesRemovedMessage")), "the certificates toast");
+            await TestApp.Until(() => app.ToastShown(app.Text("CertificatesRemovedMessage")), "the certificates toast");
             Assert.False(await certificates.CertificateExists("line1.local"));
             await app.OnUi(() => settings.ClearWebCacheCommand.ExecuteAsync(null));
-            await TestApp.Until(() => app.ToastShown(Text(app, "WebCacheClearedMessage")), "the web cache toast");
+            await TestApp.Until(() => app.ToastShown(app.Text("WebCacheClearedMessage")), "the web cache toast");
             await app.OnUi(() => settings.SendLogCommand.ExecuteAsync(null));
             var shared = Assert.IsType<ShareFileRequest>(Headless.Share!.Requests[^1]);
             using var archive = ZipFile.OpenRead(shared.File!.FullPath);
@@ -452,19 +449,19 @@ public class ProfileJobsTests
             await LeaveByodMode(app);
             var reader = await Scan();
             File.AppendAllText(CameraView.InputFile, "not a link\n");
-            await TestApp.Until(() => app.ToastShown(Text(app, "InvalidQrCode")), "the invalid code message");
+            await TestApp.Until(() => app.ToastShown(app.Text("InvalidQrCode")), "the invalid code message");
             Assert.True(reader.ScannerVisible && !reader.ScannerPaused);
 
             // An unknown access key: the error offers a retry, which asks the server again.
             File.AppendAllText(CameraView.InputFile, Link("UNKNOWN") + "\n");
-            foreach (var answer in new[] { Text(app, "Retry"), Text(app, "Cancel") })
+            foreach (var answer in new[] { app.Text("Retry"), app.Text("Cancel") })
             {
-                var error = await Dialog(Text(app, "Error"));
-                Assert.Equal((Text(app, "ProfileLoadError"), Text(app, "Retry")), (error.Message, error.Buttons[0]));
+                var error = await Dialog(app.Text("Error"));
+                Assert.Equal((app.Text("ProfileLoadError"), app.Text("Retry")), (error.Message, error.Buttons[0]));
                 HeadlessDialogs.Answer(answer);
             }
 
-            await TestApp.Until(() => app.ToastShown(Text(app, "ProfileLoadError")) && reader.ScannerVisible && !reader.ScannerPaused, "the scanner to read again");
+            await TestApp.Until(() => app.ToastShown(app.Text("ProfileLoadError")) && reader.ScannerVisible && !reader.ScannerPaused, "the scanner to read again");
 
             await AssertGuestVisualisation(app, () => File.AppendAllTextAsync(CameraView.InputFile, Link("LINE2-GUEST") + "\n"), "LINE2-GUEST", "Line2", "#FFFFFF", "Goodbye from Line 2.");
 

@@ -6,6 +6,7 @@ using Mopups.Services;
 using VisuServer;
 using Zenmetix.Vision.Model.AppSettings;
 using Zenmetix.Vision.Model.Configuration;
+using Zenmetix.Vision.Model.Localization;
 using Zenmetix.Vision.Model.Messaging;
 using Zenmetix.Vision.Model.Models;
 using Zenmetix.Vision.Model.Persistence;
@@ -38,6 +39,9 @@ public sealed class TestApp
     public static Task<TestApp> Get() => Instance.Value;
 
     public T Get<T>() where T : notnull => Services.GetRequiredService<T>();
+
+    /// <summary>The translated text the user sees for a key.</summary>
+    public string Text(string key) => Get<ITranslationProvider>().GetValue(key);
 
     public static ConfigurationProfile LineProfile(string url, string name, string password = "op-1234")
     {

@@ -3,7 +3,6 @@ using Mopups.Services;
 using VisuServer;
 using Zenmetix.Vision.Model.Configuration;
 using Zenmetix.Vision.Model.Constants;
-using Zenmetix.Vision.Model.Localization;
 using Zenmetix.Vision.Model.Models;
 using Zenmetix.Vision.Model.Services;
 using Zenmetix.Vision.Model.Settings;
@@ -16,8 +15,6 @@ namespace Zenmetix.Vision.Tests;
 /// <summary>Opening a profile's visualisation against the server stand-in, through the app as MauiProgram joins it.</summary>
 public class VisualisationTests
 {
-    private static string Text(TestApp app, string key) => app.Get<ITranslationProvider>().GetValue(key);
-
     private static HeadlessPageLoad? MainLoad() =>
         HeadlessBrowser.Loads.LastOrDefault(load => load.Identifier == VisualisationWindowIdentifier.Main);
 
@@ -79,7 +76,7 @@ public class VisualisationTests
         HeadlessBrowser.Cookies.Add(new System.Net.Cookie("old", "1", "/", "127.0.0.1"));
 
         var profile = await OpenAsync(app, server.Url);
-        await TestApp.Until(() => viewModel.LoadingMessageText.StartsWith(Text(app, "ConnectingMainServer")), "the connection status");
+        await TestApp.Until(() => viewModel.LoadingMessageText.StartsWith(app.Text("ConnectingMainServer")), "the connection status");
         Assert.Empty(HeadlessBrowser.Cookies.GetCookies(new Uri(server.Url)));
         server.Data.Active = true;
         await ShownAsync(viewModel, server.Url);
@@ -88,7 +85,7 @@ public class VisualisationTests
         Assert.Equal($"{server.Url}/Line1/visu.html?sesstok={session.Token}&clp=_nadj_-_csza_&cla=1&touch=true", MainLoad()!.Url);
         Assert.Contains("Line 1 - Filling", MainLoad()!.Body);
         Assert.Equal(("1280", "800"), session.ClientSize);
-        Assert.True(Saw(statuses, Text(app, "LogIn")));
+        Assert.True(Saw(statuses, app.Text("LogIn")));
         await CloseAsync(app, profile);
     }
 
@@ -102,16 +99,16 @@ public class VisualisationTests
         var statuses = Statuses(viewModel);
 
         var profile = await OpenAsync(app, server.Url, "wrong");
-        await TestApp.Until(() => viewModel.LoadingMessageText.StartsWith(Text(app, "ConnectingMainServer")), "the connection status");
+        await TestApp.Until(() => viewModel.LoadingMessageText.StartsWith(app.Text("ConnectingMainServer")), "the connection status");
         server.Data.Active = true;
-        await TestApp.Until(() => Saw(statuses, Text(app, "CredentialError")), "the login error");
+        await TestApp.Until(() => Saw(statuses, app.Text("CredentialError")), "the login error");
         await TestApp.Until(() => MainLoad()?.Url == $"{server.Url}/Line1/login.html", "the server's login page");
         Assert.Empty(server.Sessions);
         await CloseAsync(app, profile);
 
         server.Data.Version = "4.1.1009";
         profile = await OpenAsync(app, server.Url);
-        await TestApp.Until(() => viewModel.IsLoading && viewModel.LoadingMessageText == Text(app, "VersionNotSupported"), "the version status");
+        await TestApp.Until(() => viewModel.IsLoading && viewModel.LoadingMessageText == app.Text("VersionNotSupported"), "the version status");
         Assert.Empty(server.Sessions);
         await CloseAsync(app, profile);
     }
@@ -136,7 +133,7 @@ public class VisualisationTests
         await main.StopAsync();
 
         await ShownAsync(viewModel, backup.Url);
-        Assert.True(Saw(statuses, Text(app, "ReconnectingBackupServer")));
+        Assert.True(Saw(statuses, app.Text("ReconnectingBackupServer")));
         Assert.Equal(ServerType.BackupServer, app.Get<IServerHealthCheckService>().ActiveServerType);
         var session = Assert.Single(backup.Sessions.Values);
         Assert.Contains(session.Token, MainLoad()!.Url);
@@ -154,7 +151,7 @@ public class VisualisationTests
         await ShownAsync(viewModel, server.Url);
 
         server.Data.Answering = false;
-        await TestApp.Until(() => viewModel.IsLoading && viewModel.LoadingMessageText.StartsWith(Text(app, "ReconnectingMainServer")), "the connection status");
+        await TestApp.Until(() => viewModel.IsLoading && viewModel.LoadingMessageText.StartsWith(app.Text("ReconnectingMainServer")), "the connection status");
         server.Data.Answering = true;
 
         await TestApp.Until(() => server.Sessions.Count == 2, "a new login");
@@ -267,21 +264,21 @@ public class VisualisationTests
         var settings = app.Get<ISettingsStore>();
         var accept = settings.Get().AcceptUnknownCertificates;
         settings.Update(s => s.AcceptUnknownCertificates = true);
-        var asked = HeadlessDialogs.Shown.Count(d => d.Title == Text(app, "Certificate"));
-        int Questions() => HeadlessDialogs.Shown.Count(d => d.Title == Text(app, "Certificate")) - asked;
+        var asked = HeadlessDialogs.Shown.Count(d => d.Title == app.Text("Certificate"));
+        int Questions() => HeadlessDialogs.Shown.Count(d => d.Title == app.Text("Certificate")) - asked;
         Task<ConfigurationProfile> Open() => OpenAsync(app, server.Url, change: p => p.IsTlsEnabledOnMainServer = true);
 
         var profile = await Open();
         await TestApp.Until(() => Questions() == 1, "the trust question");
-        HeadlessDialogs.Answer(Text(app, "No"));
-        await TestApp.Until(() => viewModel.IsLoading && viewModel.LoadingMessageText == Text(app, "SslErrorWithClearOption"), "the certificate status");
+        HeadlessDialogs.Answer(app.Text("No"));
+        await TestApp.Until(() => viewModel.IsLoading && viewModel.LoadingMessageText == app.Text("SslErrorWithClearOption"), "the certificate status");
         Assert.Single(settings.Get().RejectedCertificates, key => key.StartsWith("127.0.0.1|"));
         await CloseAsync(app, profile);
 
         // Opened again, the refused certificate is not asked for again.
         var statuses = Statuses(viewModel);
         profile = await Open();
-        await TestApp.Until(() => Saw(statuses, Text(app, "SslErrorWithClearOption")), "the certificate status");
+        await TestApp.Until(() => Saw(statuses, app.Text("SslErrorWithClearOption")), "the certificate status");
         Assert.Equal(1, Questions());
         await CloseAsync(app, profile);
 
@@ -291,7 +288,7 @@ public class VisualisationTests
         Assert.Empty(settings.Get().RejectedCertificates);
         profile = await Open();
         await TestApp.Until(() => Questions() == 2, "the trust question");
-        HeadlessDialogs.Answer(Text(app, "Yes"));
+        HeadlessDialogs.Answer(app.Text("Yes"));
         await ShownAsync(viewModel, server.Url);
         Assert.True(await store.CertificateExists("127.0.0.1"));
 
