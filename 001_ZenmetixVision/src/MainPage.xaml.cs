@@ -10,11 +10,19 @@ namespace Zenmetix.Vision;
 public partial class MainPage : ContentPage
 {
     private bool? _userPreferredListView;
+    private bool _isPhoneLandscape;
 
     public MainPage(MainViewModel viewModel)
     {
         InitializeComponent();
         BindingContext = viewModel;
+        // The switch follows the profiles too, with the rule of the last size change.
+        if (ProfileManagement.BindingContext is ProfileManagementViewModel profiles)
+            profiles.PropertyChanged += (_, e) =>
+            {
+                if (e.PropertyName == nameof(ProfileManagementViewModel.HasProfiles))
+                    ViewSwitch.IsVisible = !_isPhoneLandscape && profiles.HasProfiles;
+            };
     }
 
     protected override void OnSizeAllocated(double width, double height)
@@ -22,7 +30,7 @@ public partial class MainPage : ContentPage
         base.OnSizeAllocated(width, height);
         // Zero sizes arrive before layout, so they count as upright; only phones switch, tablets
         // keep the full layout.
-        var isPhoneLandscape = DeviceInfo.Current.Idiom == DeviceIdiom.Phone
+        var isPhoneLandscape = _isPhoneLandscape = DeviceInfo.Current.Idiom == DeviceIdiom.Phone
             && width > 0 && height > 0 && width > height;
 
         if (BrandLabel != null)

@@ -129,16 +129,24 @@ public class ProfileJobsTests
         var provider = app.Get<IConfigurationProfileProvider>();
         var port = new Uri(app.Server.Url).Port;
         var name = "Tabs " + Guid.NewGuid().ToString("N")[..6];
+        // The first profile: with none stored the list has no grid/list switch; it shows once the profile is saved.
+        var stored = provider.Profiles.ToList();
+        var viewSwitch = app.Get<MainPage>().FindByName<View>("ViewSwitch");
         try
         {
+            foreach (var profile in stored)
+            {
+                await app.OnUi(() => provider.RemoveProfileAsync(profile));
+            }
+
+            Assert.False(viewSwitch.IsVisible);
             var page = await OpenCreateProfilePage(app);
             Assert.Equal(app.Text("ProfileCreate"), page.Title);
 
-            // Server tab: an empty host and an out-of-range timeout are shown at their fields.
+            // Server tab: an empty name and host and an out-of-range timeout are shown at their fields, as is the empty device.
             var server = page.ServerConfigurationViewModel;
             await app.OnUi(() =>
             {
-                server.ProfileName = name;
                 server.MainServerHost = "";
                 server.MainServerPort = port;
                 server.MainServerTimeout = 601;
@@ -148,7 +156,8 @@ public class ProfileJobsTests
             Assert.Equal(app.Text("ServerTimeout"), server.MainServerTimeoutError);
             await app.OnUi(() => page.SaveProfileCommand.ExecuteAsync(null));
             await TestApp.Until(() => app.ToastShown(app.Text("SaveValidationErrors")), "the validation toast");
-            await app.OnUi(() => (server.MainServerHost, server.MainServerTimeout) = ("127.0.0.1", 5));
+            Assert.Equal(("A profile name is required.", "A device is required."), (server.ProfileNameError, page.DeviceConfigurationPageViewModel.DeviceNameError));
+            await app.OnUi(() => (server.ProfileName, server.MainServerHost, server.MainServerTimeout) = (name, "127.0.0.1", 5));
             Assert.Equal("", server.MainServerTimeoutError);
             await app.OnUi(() => server.CheckServerConfigurationCommand.ExecuteAsync(null));
             await TestApp.Until(() => app.ToastShown(app.Text("ServerReachable")), "the server check toast");
@@ -179,10 +188,12 @@ public class ProfileJobsTests
             await app.OnUi(() => backup.GetBackupConfigCommand.ExecuteAsync(null));
             Assert.Equal(("127.0.0.2", port, 5), (backup.BackupServerHost, backup.BackupServerPort, backup.BackupServerTimeout));
 
-            // Advanced tab: auto start and auto full screen.
+            // Advanced tab: auto start, auto full screen and basic authentication, typed into its entries.
             await app.OnUi(() => page.SelectTabCommand.Execute("3"));
             var advanced = page.AdvancedConfigurationPageViewModel;
-            await app.OnUi(() => (advanced.IsAutoStartEnabled, advanced.IsAutoFullScreenEnabled) = (true, true));
+            await app.OnUi(() => (advanced.IsAutoStartEnabled, advanced.IsAutoFullScreenEnabled, advanced.IsHttpBasicAuthenticationEnabled) = (true, true, true));
+            var entries = app.Host.CurrentPage!.GetVisualTreeDescendants().OfType<Entry>().Where(e => e.BindingContext == advanced).ToList();
+            await app.OnUi(() => (entries[0].Text, entries[1].Text) = ("proxy", "proxy-pw"));
 
             await app.OnUi(() => page.SaveProfileCommand.ExecuteAsync(null));
             await Shown<MainPage>(app);
@@ -193,8 +204,10 @@ public class ProfileJobsTests
             Assert.Equal((true, "127.0.0.2"), (saved.IsBackupServerEnabled, saved.BackupServerHost));
             Assert.Equal(saved.Id, provider.AutoStartProfileId);
             Assert.True(app.Get<ISettingsStore>().Get().DesktopAutoFullScreen[saved.Id]);
+            Assert.Equal((true, "proxy", "proxy-pw"), (saved.IsHttpBasicAuthenticationEnabled, saved.HttpBasicAuthenticationUsername, saved.HttpBasicAuthenticationPassword));
+            Assert.True(viewSwitch.IsVisible);
 
-            // The same name again is refused; cancelling asks whether to discard.
+            // The same name again is refused; the back button asks whether to discard.
             page = await OpenCreateProfilePage(app);
             await app.OnUi(() =>
             {
@@ -209,10 +222,10 @@ public class ProfileJobsTests
 
             foreach (var answer in new[] { app.Text("No"), app.Text("Yes") })
             {
-                var cancel = app.OnUi(() => page.CancelCommand.ExecuteAsync(null));
+                await app.OnUi(() => Shell.Current.SendBackButtonPressed());
                 Assert.Equal(app.Text("DiscardChangesContent"), (await Dialog(app.Text("DiscardChangesTitle"))).Message);
                 HeadlessDialogs.Answer(answer);
-                await cancel;
+                await TestApp.Until(() => !page.CancelCommand.IsRunning, "the back button's question to be answered");
                 Assert.Equal(answer == app.Text("No"), app.Host.CurrentPage is CreateProfilePage);
             }
 
@@ -220,6 +233,13 @@ public class ProfileJobsTests
         }
         finally
         {
+            foreach (var profile in stored.Where(p => !provider.Profiles.Contains(p)))
+            {
+                await app.OnUi(() => provider.RegisterNewProfileAsync(profile));
+            }
+
+            // Stored again under a new id.
+            app.AutoStartProfile.Id = stored.Single(p => p.Name == app.AutoStartProfile.Name).Id;
             await RemoveProfiles(app, p => p.Name == name);
         }
     }
@@ -413,6 +433,7 @@ public class ProfileJobsTests
             await app.OnUi(() => settings.ClearWebCacheCommand.ExecuteAsync(null));
             await TestApp.Until(() => app.ToastShown(app.Text("WebCacheClearedMessage")), "the web cache toast");
             await app.OnUi(() => settings.SendLogCommand.ExecuteAsync(null));
+            Assert.Single(app.Host.CurrentPage!.GetVisualTreeDescendants().OfType<Button>(), b => b.Command == settings.OpenLogFolderCommand);
             var shared = Assert.IsType<ShareFileRequest>(Headless.Share!.Requests[^1]);
             using var archive = ZipFile.OpenRead(shared.File!.FullPath);
             Assert.Equal(Directory.GetFiles(AppLogging.LogDirectory, "*.txt").Select(Path.GetFileName).Order(), archive.Entries.Select(e => e.Name).Order());
@@ -462,6 +483,10 @@ public class ProfileJobsTests
             }
 
             await TestApp.Until(() => app.ToastShown(app.Text("ProfileLoadError")) && reader.ScannerVisible && !reader.ScannerPaused, "the scanner to read again");
+            lock (app.Toasts)
+            {
+                Assert.Single(app.Toasts, toast => toast == app.Text("InvalidQrCode"));
+            }
 
             await AssertGuestVisualisation(app, () => File.AppendAllTextAsync(CameraView.InputFile, Link("LINE2-GUEST") + "\n"), "LINE2-GUEST", "Line2", "#FFFFFF", "Goodbye from Line 2.");
 

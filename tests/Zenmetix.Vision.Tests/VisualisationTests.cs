@@ -278,7 +278,8 @@ public class VisualisationTests
         // Opened again, the refused certificate is not asked for again.
         var statuses = Statuses(viewModel);
         profile = await Open();
-        await TestApp.Until(() => Saw(statuses, app.Text("SslErrorWithClearOption")), "the certificate status");
+        await TestApp.Until(() => Saw(statuses, app.Text("SslErrorWithClearOption"))
+            && viewModel.IsLoading && viewModel.LoadingMessageText == app.Text("SslErrorWithClearOption"), "the certificate status");
         Assert.Equal(1, Questions());
         await CloseAsync(app, profile);
 

@@ -225,6 +225,10 @@ public partial class VisualisationViewModel : ViewModelBase
         {
             ShowLoadingPageAsync(new LoadingMessage(ConnectionStatus.Initializing.ToString(), []));
         }
+
+        // The connection check starts only now, so the statuses it reports are not replaced by the
+        // loading texts above.
+        await _visuService.RestartHealthCheckForCurrentProfileAsync();
     }
 
     private void OnVisualisationWindowClosed(VisualizationWindowClosedMessage message)

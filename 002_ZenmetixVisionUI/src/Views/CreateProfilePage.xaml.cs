@@ -231,6 +231,10 @@ public partial class CreateProfilePage : ContentPage
     private void InitializeComponent()
     {
         SetBinding(TitleProperty, new Binding(nameof(CreateProfilePageViewModel.Title)));
+        // The back button asks before unsaved changes are dropped.
+        var backButtonBehavior = new BackButtonBehavior();
+        backButtonBehavior.SetBinding(BackButtonBehavior.CommandProperty, new Binding(nameof(CreateProfilePageViewModel.CancelCommand)));
+        Shell.SetBackButtonBehavior(this, backButtonBehavior);
 
         var titleLabel = new Label { FontSize = 20, VerticalOptions = LayoutOptions.Center };
         titleLabel.SetBinding(Label.TextProperty, new Binding(nameof(CreateProfilePageViewModel.Title)));
@@ -522,9 +526,13 @@ public partial class CreateProfilePage : ContentPage
         // When basic sign-in is off, its settings are hidden but stay bound and keep their state.
         basicAuthenticationSettings.SetBinding(VisualElement.IsVisibleProperty, nameof(AdvancedConfigurationPageViewModel.IsHttpBasicAuthenticationEnabled), BindingMode.TwoWay);
 
-        var usernameErrorLabel = new Label();
-        usernameErrorLabel.SetBinding(Label.TextProperty, nameof(AdvancedConfigurationPageViewModel.UsernameError));
-        basicAuthenticationSettings.Children.Add(usernameErrorLabel);
+        basicAuthenticationSettings.Children.Add(CreateValidatedEntry(
+            nameof(AdvancedConfigurationPageViewModel.HttpBasicAuthenticationUsername),
+            nameof(AdvancedConfigurationPageViewModel.UsernameError)));
+        basicAuthenticationSettings.Children.Add(CreateValidatedEntry(
+            nameof(AdvancedConfigurationPageViewModel.HttpBasicAuthenticationPassword),
+            nameof(AdvancedConfigurationPageViewModel.PasswordError),
+            isPassword: true));
 
         section.Children.Add(basicAuthenticationSettings);
 

@@ -159,6 +159,7 @@ public partial class SettingsPage : ContentPage
 
         var openLogFolderButton = new Button();
         openLogFolderButton.SetBinding(VisualElement.IsVisibleProperty, static (SettingsViewModel vm) => vm.ShowOpenLogFolder);
+        openLogFolderButton.SetBinding(Button.CommandProperty, static (SettingsViewModel vm) => (ICommand)vm.OpenLogFolderCommand);
 
         // Each error label and busy indicator comes directly after the control it belongs to; keep
         // that pairing when reordering.

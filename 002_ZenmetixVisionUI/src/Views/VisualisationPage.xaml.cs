@@ -112,7 +112,6 @@ public partial class VisualisationPage : ContentPage
         if (visusvc is not null)
         {
             visusvc.SetVisualisationVisible(true);
-            _ = visusvc.RestartHealthCheckForCurrentProfileAsync();
         }
 
         ResetFullScreenState();
