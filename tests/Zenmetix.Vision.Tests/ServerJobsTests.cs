@@ -1,4 +1,7 @@
 using System.Threading.Channels;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 using VisuServer;
 using Zenmetix.Vision.Model.Models;
@@ -107,6 +110,15 @@ public class ServerJobsTests
         Assert.Equal(session.Token, auth.SessionToken);
         Assert.StartsWith($"{server.Url}/Line1/visu.html?sesstok={session.Token}&", result.WebViewTargetUrl);
         Assert.Contains("Line 1 - Filling", await gateway.SetupClient(5, "text/html", true).GetStringAsync(result.WebViewTargetUrl));
+
+        // A server that answers the login with a fully qualified location: the web view goes there.
+        var builder = WebApplication.CreateSlimBuilder();
+        builder.WebHost.UseUrls("http://127.0.0.1:0");
+        await using var redirecting = builder.Build();
+        redirecting.MapPost("/Line1/login.html", () => Results.Redirect($"{server.Url}/Line1/visu.html?sesstok={session.Token}"));
+        await redirecting.StartAsync();
+        var full = await gateway.LogInAsync(redirecting.Urls.First(), 5, "Line1", "operator", "op-1234", 1280, 720);
+        Assert.StartsWith($"{server.Url}/Line1/visu.html?sesstok={session.Token}&", full.WebViewTargetUrl);
 
         Assert.True(await gateway.UpdateClientParams(server.Url, "Line1", auth.SessionToken, "Main", 5, 1024, 768));
         Assert.Equal(("1024", "768"), session.ClientSize);

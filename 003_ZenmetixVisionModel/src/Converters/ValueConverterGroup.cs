@@ -12,6 +12,7 @@ public class ValueConverterGroup : List<IValueConverter>, IValueConverter
 
     public object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
     {
+        _parameters = null;
         if (parameter != null)
         {
             // Splits on commas not preceded by a backslash, and the nth part goes to the nth

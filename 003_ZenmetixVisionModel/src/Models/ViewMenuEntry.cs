@@ -3,16 +3,16 @@ using Zenmetix.Vision.Model.Constants;
 namespace Zenmetix.Vision.Model.Models;
 
 /// <summary>
-/// Menu item for one visualisation window. CanClose is recalculated only by UpdateCanClose and
-/// otherwise keeps its default of false.
+/// Menu item for one visualisation window. CanClose is recalculated by UpdateCanClose whenever
+/// IsEnabled or IsMain is set.
 /// </summary>
 public class ViewMenuEntry
 {
     public VisualisationWindowIdentifier Identifier { get; }
-    public bool IsEnabled { get; set; }
+    public bool IsEnabled { get; set { field = value; UpdateCanClose(); } }
     public bool CanClose { get; private set; }
     public bool IsActive { get; set; }
-    public bool IsMain { get; set; }
+    public bool IsMain { get; set { field = value; UpdateCanClose(); } }
     public bool HasCaption { get; private set; }
     public string ViewName { get; set; } = string.Empty;
     public string Caption { get; set; } = string.Empty;

@@ -19,7 +19,7 @@ using Settings;
 public class CertificateTrustService : ICertificateTrustService {
     private static readonly object _lock = new();
 
-    private static readonly Dictionary<string, Task<bool>> _pendingDecisions = [];
+    private static readonly Dictionary<string, Task<bool?>> _pendingDecisions = [];
 
     private static readonly Dictionary<string, Task> _pendingMismatchAlerts = [];
 
@@ -141,7 +141,7 @@ public class CertificateTrustService : ICertificateTrustService {
 
         string key = host + "|" + fingerPrint;
         bool isOwner = false;
-        Task<bool> dialogTask;
+        Task<bool?> dialogTask;
 
         lock (_lock) {
             if (!_pendingDecisions.TryGetValue(key, out dialogTask)) {
@@ -176,13 +176,20 @@ public class CertificateTrustService : ICertificateTrustService {
             return false;
         }
 
-        // Wait for the user's decision without holding the lock
-        bool trusted = await dialogTask;
+        // Wait for the user's decision without holding the lock; null: nobody was asked
+        bool? trusted = await dialogTask;
 
         if (isOwner) {
-            if (trusted) {
+            if (trusted == true) {
                 _logger.LogInformation("The user trusted the TLS certificate {FingerPrint} of {Host}", fingerPrint, host);
                 await _store.SaveCertificate(host, fingerPrint);
+            } else if (trusted == null) {
+                // Not a refusal: nothing is kept, so a later check asks again
+                lock (_lock) {
+                    if (_pendingDecisions.GetValueOrDefault(key) == dialogTask) _pendingDecisions.Remove(key);
+                }
+
+                _messageHub.Publish(new SslCertificateRejectedMessage());
             } else {
                 _logger.LogWarning("The user rejected the TLS certificate {FingerPrint} of {Host}", fingerPrint, host);
                 lock (_lock) {
@@ -195,7 +202,7 @@ public class CertificateTrustService : ICertificateTrustService {
             }
         }
 
-        return trusted;
+        return trusted == true;
     }
 
     private bool IsHostInContext(string host) {
@@ -210,14 +217,14 @@ public class CertificateTrustService : ICertificateTrustService {
         return !string.IsNullOrEmpty(expected) && string.Equals(expected, actual, StringComparison.OrdinalIgnoreCase);
     }
 
-    private Task<bool> StartDialogTaskUnlocked(string host, string fingerPrint, string key) {
-        var dialogTask = MainThread.InvokeOnMainThreadAsync(async () => {
+    private Task<bool?> StartDialogTaskUnlocked(string host, string fingerPrint, string key) {
+        var dialogTask = MainThread.InvokeOnMainThreadAsync<bool?>(async () => {
             // Defer the prompt while the native window/XAML stack is not ready yet.
             if (!IsUiReady()) {
                 lock (_lock) {
                     _pendingDecisions.Remove(key);
                 }
-                return false;
+                return null;
             }
 
             try {
@@ -231,7 +238,7 @@ public class CertificateTrustService : ICertificateTrustService {
                 lock (_lock) {
                     _pendingDecisions.Remove(key);
                 }
-                return false;
+                return null;
             }
         });
 

@@ -251,9 +251,11 @@ public class HttpServerGateway : IServerGateway
             var redirectUrl = redirectLocation.OriginalString;
 
             // Server is inconsistent. Sometimes uses parts of the request, sometimes not.
-            loginResult.WebViewTargetUrl = redirectUrl.ToLower().Contains(device.ToLower())
-                ? endpoint + "/" + redirectUrl
-                : $"{endpoint}/{device}/{redirectUrl}";
+            loginResult.WebViewTargetUrl = redirectLocation.IsAbsoluteUri
+                ? redirectUrl
+                : redirectUrl.ToLower().Contains(device.ToLower())
+                    ? endpoint + "/" + redirectUrl
+                    : $"{endpoint}/{device}/{redirectUrl}";
 
             // The parameters are appended with a leading "&", so the redirect is assumed to carry
             // a query string already.

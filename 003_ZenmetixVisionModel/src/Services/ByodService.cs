@@ -276,13 +276,14 @@ public class ByodService
             catch (Exception e)
             {
                 _logger.LogError(e, "Unable to retrieve profile");
+                loadedProfile = null;
 
                 retry = await _pageDialogService.DisplayAlertAsync(_translationProvider.GetValue("Error"),
                     _translationProvider.GetValue("ProfileLoadError"),
                     _translationProvider.GetValue("Retry"), _translationProvider.GetValue("Cancel"));
 
-                // When the user cancels, the previous profile is restored. With no previous
-                // profile, the loop ends and null is returned.
+                // When the user cancels, the loop ends and null is returned; the previous profile,
+                // if any, is restored.
                 if (!retry && currentProfile != null)
                 {
                     _handleUrlService.ShowLoadingScreen(ConnectionStatus.ConnectingMainServer);
@@ -386,6 +387,7 @@ public class ByodService
             catch (Exception e)
             {
                 _logger.LogError(e, "Unable to retrieve profile");
+                loadedProfile = null;
                 _handleUrlService.ShowLoadingScreen(ConnectionStatus.ProfileLoadError);
 
                 retry = await _pageDialogService.DisplayAlertAsync(_translationProvider.GetValue("Error"),

@@ -98,10 +98,9 @@ public class PwdNavigationService : IPwdNavigationService
             }
             else
             {
-                // These parameters are built but never passed to GoToAsync.
                 var shellNavigationQueryParameters = new ShellNavigationQueryParameters();
                 shellNavigationQueryParameters.Add("profile", _configurationProfileProvider.GetCurrent());
-                await Shell.Current.GoToAsync("ProfileConfigurationPage");
+                await Shell.Current.GoToAsync("ProfileConfigurationPage", shellNavigationQueryParameters);
             }
         }
         catch (Exception e)

@@ -262,9 +262,10 @@ public class ServerHealthCheckService : IServerHealthCheckService
             if (DeviceInfo.Platform == DevicePlatform.iOS)
             {
                 // The gateway timeout is not relied on here: cancellation and an own delay of the
-                // configured timeout race the check, and losing counts as ConnectionTimeout.
+                // configured timeout race the check; losing to the delay counts as
+                // ConnectionTimeout, losing to cancellation ends the check below.
                 var cancelTcs = new TaskCompletionSource<object>();
-                _cancellationTokenSource.Token.Register(() => cancelTcs.TrySetCanceled());
+                using var cancelRegistration = _cancellationTokenSource.Token.Register(() => cancelTcs.TrySetCanceled());
 
                 var healthCheckTask = _serverGateway.CheckHealthAsync(_authenticationService.SessionToken, serverParametersToCheck.Endpoint,
                     serverParametersToCheck.Timeout, _cancellationTokenSource);
@@ -272,7 +273,7 @@ public class ServerHealthCheckService : IServerHealthCheckService
                 var winner = await Task.WhenAny(healthCheckTask, cancelTcs.Task,
                     Task.Delay(TimeSpan.FromSeconds(serverParametersToCheck.Timeout)));
                 LastHealthCheckResult = winner == healthCheckTask
-                    ? healthCheckTask.Result
+                    ? await healthCheckTask
                     : HealthCheckResult.ConnectionTimeout;
             }
             else
@@ -281,6 +282,8 @@ public class ServerHealthCheckService : IServerHealthCheckService
                     serverParametersToCheck.Endpoint, serverParametersToCheck.Timeout, _cancellationTokenSource);
             }
 
+            // A check cut short by a stop is no result; the loop ends on the cancellation.
+            _cancellationTokenSource.Token.ThrowIfCancellationRequested();
             isHealthy = LastHealthCheckResult == HealthCheckResult.Healthy;
         }
         catch (HttpRequestException httpRequestException)
@@ -289,7 +292,7 @@ public class ServerHealthCheckService : IServerHealthCheckService
             isHealthy = false;
             LastHealthCheckResult = HealthCheckResult.HttpRequestException;
         }
-        catch (Exception e)
+        catch (Exception e) when (e is not OperationCanceledException || !_cancellationTokenSource.IsCancellationRequested)
         {
             unexpectedException = e;
             isHealthy = false;

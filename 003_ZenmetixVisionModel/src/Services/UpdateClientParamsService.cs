@@ -143,6 +143,10 @@ public class UpdateClientParamsService
         finally
         {
             _workInProgress.Set();
+            // A size pushed after the stack was found empty, but before the event was set, found
+            // the guard closed; it is sent here.
+            lock (_stackLock)
+                if (_stack.Count > 0) _ = Task.Run(ExecuteLatestRequest);
         }
     }
 

@@ -47,9 +47,9 @@ public class NewWindowRequestedEventArgs : EventArgs
     private void DecodeUrl(string url)
     {
 
-        // Expects a query part; a url without "?" makes split[1] throw IndexOutOfRangeException.
+        // A url without "?" has no query part and so no parameters.
         var split = url.Split('?');
-        var queryParams = HttpUtility.ParseQueryString(split[1]);
+        var queryParams = HttpUtility.ParseQueryString(split.Length > 1 ? split[1] : string.Empty);
         // The external scheme carries the real target in the "url" parameter, so Url is replaced;
         // for other urls Url keeps the full input.
         if (split[0] == "nxaweb://")

@@ -302,10 +302,11 @@ namespace Zenmetix.Vision.Model.Platforms.Windows.Handlers
         {
             try
             {
-                // TryGetWebMessageAsString returns null for non-string messages (e.g. the
-                // invokeCSharpAction object). In that case the raw JSON text is searched instead,
+                // TryGetWebMessageAsString throws an ArgumentException for non-string messages (e.g.
+                // the invokeCSharpAction object). In that case the raw JSON text is searched instead,
                 // so both Escape paths reach the Contains check below.
-                string? msg = args.TryGetWebMessageAsString() ?? args.WebMessageAsJson;
+                string? msg;
+                try { msg = args.TryGetWebMessageAsString(); } catch (ArgumentException) { msg = args.WebMessageAsJson; }
                 if (string.IsNullOrEmpty(msg))
                 {
                     return;
@@ -644,7 +645,7 @@ namespace Zenmetix.Vision.Model.Platforms.Windows.Handlers
                 ms.Seek(0);
                 // A PNG preview fits in a uint; the whole stream is read back into one array.
                 uint size = (uint)ms.Size;
-                var reader = new global::Windows.Storage.Streams.DataReader(ms.GetInputStreamAt(0));
+                using var reader = new global::Windows.Storage.Streams.DataReader(ms.GetInputStreamAt(0));
                 await reader.LoadAsync(size);
                 var bytes = new byte[size];
                 reader.ReadBytes(bytes);
@@ -863,13 +864,15 @@ namespace Zenmetix.Vision.Model.Platforms.Windows.Handlers
 
                 if (control.CoreWebView2 == null)
                 {
-                    // The core is created lazily. Loading is retried on the UI context with
-                    // attempt+1, so the retry reads the latest source and cookies from the view.
+                    // The core is created lazily. Once it is created, loading is retried on the UI
+                    // context with attempt+1, so the retry reads the latest source and cookies from
+                    // the view; a failed creation is not retried until the source changes again.
                     control.EnsureCoreWebView2Async().AsTask().ContinueWith(t =>
                     {
                         if (t.IsFaulted)
                         {
                             LogError(t.Exception, "WebView2: EnsureCoreWebView2Async failed.");
+                            return;
                         }
 
                         if (sync is null)
