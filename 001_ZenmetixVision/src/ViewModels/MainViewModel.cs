@@ -134,8 +134,8 @@ public partial class MainViewModel : ViewModelBase, IQueryAttributable
                     {
                         if (_scanQrCode)
                         {
-                            // Unlike the unprotected path, navigation here goes ahead without
-                            // checking AuthorizationStatus after the permission request.
+                            // As on the unprotected path, the scanner opens only when the
+                            // permission request left AuthorizationStatus set.
                             await InitializeAsync();
 
                             var queryParams = new ShellNavigationQueryParameters()
@@ -143,7 +143,14 @@ public partial class MainViewModel : ViewModelBase, IQueryAttributable
                                 {"ByodMode", false}
                             };
 
-                            await Shell.Current.GoToAsync(nameof(BarcodeReaderPage), queryParams);
+                            if (AuthorizationStatus)
+                            {
+                                await Shell.Current.GoToAsync(nameof(BarcodeReaderPage), queryParams);
+                            }
+                            else
+                            {
+                                await _dialogService.DisplayAlertAsync("Error", "No camera permissions", "OK");
+                            }
                         }
                         else if (_openSettings)
                         {
