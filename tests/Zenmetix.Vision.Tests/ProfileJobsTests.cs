@@ -184,7 +184,7 @@ public class ProfileJobsTests
             // Backup tab: switched on, its configuration is read from the server.
             await app.OnUi(() => page.SelectTabCommand.Execute("2"));
             var backup = page.BackupConfigurationPageViewModel;
-            await app.OnUi(() => backup.IsBackupServerEnabled = true);
+            await app.OnUi(() => (backup.IsBackupServerEnabled, backup.IsTlsEnabledOnBackupServer) = (true, true));
             await app.OnUi(() => backup.GetBackupConfigCommand.ExecuteAsync(null));
             Assert.Equal(("127.0.0.2", port, 5), (backup.BackupServerHost, backup.BackupServerPort, backup.BackupServerTimeout));
 
@@ -201,7 +201,7 @@ public class ProfileJobsTests
             var saved = Assert.Single(provider.Profiles, p => p.Name == name);
             Assert.Equal(("127.0.0.1", port, 5, 30), (saved.MainServerHost, saved.MainServerPort, saved.MainServerTimeout, saved.MainServerLoginTimeout));
             Assert.Equal(("Line2", "operator", "op-1234"), (saved.DeviceName, saved.DeviceUsername, saved.DevicePassword));
-            Assert.Equal((true, "127.0.0.2"), (saved.IsBackupServerEnabled, saved.BackupServerHost));
+            Assert.Equal((true, "127.0.0.2", port, false), (saved.IsBackupServerEnabled, saved.BackupServerHost, saved.BackupServerPort, saved.IsTlsEnabledOnBackupServer));
             Assert.Equal(saved.Id, provider.AutoStartProfileId);
             Assert.True(app.Get<ISettingsStore>().Get().DesktopAutoFullScreen[saved.Id]);
             Assert.Equal((true, "proxy", "proxy-pw"), (saved.IsHttpBasicAuthenticationEnabled, saved.HttpBasicAuthenticationUsername, saved.HttpBasicAuthenticationPassword));
@@ -254,20 +254,23 @@ public class ProfileJobsTests
         var tag = Guid.NewGuid().ToString("N")[..6];
         try
         {
-            foreach (var name in new[] { "Edit " + tag, "List " + tag })
+            // With TLS on, the main and backup servers keep their own ports.
+            var withTls = TestApp.LineProfile(app.Server.Url, "Edit " + tag);
+            (withTls.IsTlsEnabledOnMainServer, withTls.IsBackupServerEnabled, withTls.IsTlsEnabledOnBackupServer, withTls.BackupServerHost, withTls.BackupServerPort) = (true, true, true, "127.0.0.2", 8444);
+            foreach (var stored in new[] { withTls, TestApp.LineProfile(app.Server.Url, "List " + tag) })
             {
-                await app.OnUi(() => provider.RegisterNewProfileAsync(TestApp.LineProfile(app.Server.Url, name)));
+                await app.OnUi(() => provider.RegisterNewProfileAsync(stored));
             }
 
             // The list's edit mode opens the edit page with the profile's values.
             await app.GoToAsync("//MainPage");
             await app.OnUi(() => main.EditProfileCommand.ExecuteAsync(null));
             Assert.True(list.DeleteActive);
-            var profile = provider.Profiles.Single(p => p.Name == "Edit " + tag);
+            var profile = await app.OnUi(() => provider.Profiles.Single(p => p.Name == "Edit " + tag));
             await app.OnUi(() => list.EditProfileCommand.ExecuteAsync(profile));
             var page = (CreateProfilePageViewModel)(await Shown<CreateProfilePage>(app)).BindingContext;
             Assert.Equal((app.Text("ProfileEdit"), true), (page.Title, page.DeleteActive));
-            Assert.Equal((profile.Name, profile.MainServerHost, profile.MainServerPort), (page.ServerConfigurationViewModel.ProfileName, page.ServerConfigurationViewModel.MainServerHost, page.ServerConfigurationViewModel.MainServerPort));
+            Assert.Equal((profile.Name, profile.MainServerHost, profile.MainServerPort, 8444), (page.ServerConfigurationViewModel.ProfileName, page.ServerConfigurationViewModel.MainServerHost, page.ServerConfigurationViewModel.MainServerPort, profile.BackupServerPort));
             await app.OnUi(() => page.SelectTabCommand.Execute("1"));
             Assert.Equal(("Line1", "operator"), (page.DeviceConfigurationPageViewModel.DeviceName, page.DeviceConfigurationPageViewModel.DeviceUsername));
 
@@ -279,7 +282,7 @@ public class ProfileJobsTests
             await Shown<MainPage>(app);
             await TestApp.Until(() => app.ToastShown(app.Text("ProfileSaved")), "the saved toast");
             var edited = Assert.Single(list.Profiles, p => p.Id == profile.Id);
-            Assert.Equal(("Edited " + tag, "Line2"), (edited.Name, edited.DeviceName));
+            Assert.Equal(("Edited " + tag, "Line2", new Uri(app.Server.Url).Port, 8444), (edited.Name, edited.DeviceName, edited.MainServerPort, edited.BackupServerPort));
             Assert.Contains(edited, list.DisplayItems);
 
             // Deleted from the edit page.
@@ -292,7 +295,7 @@ public class ProfileJobsTests
 
             // Deleted from the list's edit mode, which then ends.
             await app.OnUi(() => main.EditProfileCommand.ExecuteAsync(null));
-            var other = provider.Profiles.Single(p => p.Name == "List " + tag);
+            var other = await app.OnUi(() => provider.Profiles.Single(p => p.Name == "List " + tag));
             await app.OnUi(() => list.DeleteProfileCommand.ExecuteAsync(other));
             Assert.DoesNotContain(other, list.Profiles);
             Assert.False(list.DeleteActive);

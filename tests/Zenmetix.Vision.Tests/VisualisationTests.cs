@@ -183,6 +183,16 @@ public class VisualisationTests
         typeof(TapGestureRecognizer).GetMethod("SendTapped", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!
             .Invoke(view.GestureRecognizers.OfType<TapGestureRecognizer>().First(), [view, null]));
 
+    /// <summary>A pointer press, move or release on the view at height y, as the platform reports it.</summary>
+    private static Task PointerAsync(TestApp app, View view, string action, double y) => app.OnUi(() => Pointer(view, action, y));
+
+    private static void Pointer(View view, string action, double y)
+    {
+        var send = typeof(PointerGestureRecognizer).GetMethod("SendPointer" + action, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!;
+        Func<IElement?, Point?> position = _ => new Point(0, y);
+        send.Invoke(view.GestureRecognizers.OfType<PointerGestureRecognizer>().Single(), send.GetParameters().Select((p, i) => i == 0 ? view : i == 1 ? position : p.DefaultValue).ToArray());
+    }
+
     [Fact]
     public async Task TheViewSelectionPopupShowsAndClosesTheViewsTheVisualisationOpened()
     {
@@ -241,8 +251,38 @@ public class VisualisationTests
         var fullScreenButton = titleBar.FindByName<Border>("FullScreenButton");
         await TapAsync(app, fullScreenButton);
         Assert.True(fullScreen.IsFullScreen);
+        var (panel, dimmer, hint) = (page.FindByName<Border>("DesktopEdgePanel"), page.FindByName<View>("DesktopEdgeDimmer"), page.FindByName<View>("DesktopEdgeGrabHint"));
+        var (pressedWhileClosing, attempts) = (false, 0);
+        (bool Visible, double Y, double OffScreen) dragged;
+        do
+        {
+            // Pulled up from the bottom edge and let go near the top, the edge panel opens.
+            await PointerAsync(app, hint, "Pressed", 700);
+            var startY = panel.TranslationY;
+            await PointerAsync(app, dimmer, "Moved", 710 - startY);
+            await PointerAsync(app, dimmer, "Released", 710 - startY);
+            await TestApp.Until(() => panel.IsVisible && panel.TranslationY == 0, "the open edge panel");
+            // A press on the dimmer closes it, and a drag is started while it closes (again if the close ended first).
+            await PointerAsync(app, dimmer, "Pressed", 300);
+            SpinWait.SpinUntil(() => panel.TranslationY > 0, 5000);
+            pressedWhileClosing = await app.OnUi(() =>
+            {
+                var closing = panel.IsVisible && panel.TranslationY < panel.Height + panel.Margin.Bottom;
+                Pointer(hint, "Pressed", 700);
+                return closing;
+            });
+            dragged = await app.OnUi(() => (panel.IsVisible, panel.TranslationY, panel.Height + panel.Margin.Bottom));
+            await PointerAsync(app, dimmer, "Moved", 800);
+            await PointerAsync(app, dimmer, "Released", 800);
+            await TestApp.Until(() => !panel.IsVisible, "the closed edge panel");
+        }
+        while (!pressedWhileClosing && ++attempts < 10);
+
+        // The drag takes the panel where it is, still on screen, not pushed down by its height and margin as a finished close does.
+        Assert.True(pressedWhileClosing && dragged.Visible && dragged.Y < dragged.OffScreen, $"the dragged panel at {dragged.Y} of {dragged.OffScreen}, visible: {dragged.Visible}");
+
         // In full screen the edge panel's last button leaves it.
-        var leave = page.FindByName<Border>("DesktopEdgePanel").GetVisualTreeDescendants().OfType<Border>().Last();
+        var leave = panel.GetVisualTreeDescendants().OfType<Border>().Last();
         await TapAsync(app, leave);
         Assert.False(fullScreen.IsFullScreen);
 

@@ -69,13 +69,15 @@ public partial class BackupConfigurationPageViewModel : ConfigurationViewModelBa
 
         // The enabled flag is assigned first, so the validators run for the fields below already
         // see the profile's own state. Each assignment fires its Changed handler, which saves the
-        // same value back into _profile.
+        // same value back into _profile. The TLS flag comes before the port, whose stored value is
+        // read first, because the TLS handler resets and saves the port to 443 or 80.
+        var port = _profile.BackupServerPort;
         IsBackupServerEnabled = _profile.IsBackupServerEnabled;
         BackupServerLoginTimeout = _profile.BackupServerLoginTimeout;
         BackupServerTimeout = _profile.BackupServerTimeout;
-        BackupServerPort = _profile.BackupServerPort;
-        BackupServerHost = _profile.BackupServerHost;
         IsTlsEnabledOnBackupServer = _profile.IsTlsEnabledOnBackupServer;
+        BackupServerPort = port;
+        BackupServerHost = _profile.BackupServerHost;
     }
 
     public static ValidationResult ValidateRange(string value, ValidationContext context)
@@ -246,10 +248,10 @@ public partial class BackupConfigurationPageViewModel : ConfigurationViewModelBa
             // comes from the server's answer. Each assignment saves immediately. Enabling the
             // backup comes last, so the full validation it triggers sees all the new values.
             BackupServerHost = mainBackupConfig.BackupServerIp;
-            BackupServerPort = _profile.MainServerPort;
-            // Setting TLS here also rewrites the port to 443 or 80 through its Changed handler,
-            // which replaces the port assigned on the line above.
+            // Setting TLS rewrites the port to 443 or 80 through its Changed handler, so the main
+            // server's port is assigned after it.
             IsTlsEnabledOnBackupServer = _profile.IsTlsEnabledOnMainServer;
+            BackupServerPort = _profile.MainServerPort;
             BackupServerLoginTimeout = _profile.MainServerLoginTimeout;
             BackupServerTimeout = _profile.MainServerTimeout;
             IsBackupServerEnabled = true;

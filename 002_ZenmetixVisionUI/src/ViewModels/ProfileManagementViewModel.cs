@@ -172,6 +172,7 @@ public partial class ProfileManagementViewModel : ViewModelBase, IQueryAttributa
         catch (Exception e)
         {
             _logger.LogError(e, "Unable to delete the profile");
+            DeleteActive = false;
         }
     }
 

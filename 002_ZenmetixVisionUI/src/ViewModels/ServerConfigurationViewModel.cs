@@ -137,10 +137,11 @@ public partial class ServerConfigurationViewModel(ITranslationProvider translati
         MainServerLoginTimeout = _profile.MainServerLoginTimeout;
         MainServerTimeout = _profile.MainServerTimeout;
         // The TLS flag is assigned before the port on purpose: its change handler resets the port
-        // to 443 or 80, so assigning the profile's port afterwards keeps the stored value instead
-        // of that default.
+        // to 443 or 80 and saves that into the profile, so the stored port is read first and
+        // assigned afterwards, which keeps it instead of that default.
+        var port = _profile.MainServerPort;
         IsTlsEnabledOnMainServer = _profile.IsTlsEnabledOnMainServer;
-        MainServerPort = _profile.MainServerPort;
+        MainServerPort = port;
         MainServerHost = _profile.MainServerHost;
     }
 

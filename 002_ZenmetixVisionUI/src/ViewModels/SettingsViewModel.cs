@@ -114,7 +114,7 @@ public partial class SettingsViewModel : ViewModelBase, IQueryAttributable
         {
             // The index mirrors AppTheme values, so 0 is Unspecified, 1 is Light and 2 is Dark.
             // Setting it here also runs OnSelectedThemeIndexChanged, which writes UserAppTheme.
-            SelectedThemeIndex = (int)Application.Current.RequestedTheme;
+            SelectedThemeIndex = (int)Application.Current.UserAppTheme;
         }
 
         AppBuild = _versionService.BuildNumber;

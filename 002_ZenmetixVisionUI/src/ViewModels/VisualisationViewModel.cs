@@ -284,7 +284,11 @@ public partial class VisualisationViewModel : ViewModelBase
             if (MainThread.IsMainThread)
             {
                 IsGoodByeMode = _visuService.IsGoodByeMode;
-                GoToMainPageEnabled = IsGoodByeMode;
+                if (IsGoodByeMode)
+                {
+                    GoToMainPageEnabled = IsGoodByeMode;
+                }
+
                 _ = CustomizeLoadingScreen();
             }
             else

@@ -129,7 +129,7 @@ public partial class VisualisationPage : ContentPage
         {
             _visuBlurSub = hub.Subscribe<SetVisuBlurMessage>(OnSetVisuBlur);
         }
-        if (hub is not null)
+        if (hub is not null && _exitFullScreenSub is null)
         {
             _exitFullScreenSub = hub.Subscribe<ExitFullScreenRequestedMessage>(OnExitFullScreenRequested);
         }
@@ -1519,6 +1519,7 @@ public partial class VisualisationPage : ContentPage
         // that follows the await.
         _desktopEdgePanelOpen = false;
         _desktopEdgePanelOpenedByPointer = false;
+        var interrupted = false;
 
         try
         {
@@ -1532,14 +1533,15 @@ public partial class VisualisationPage : ContentPage
                 tasks.Add(DesktopEdgeTitle.TranslateToAsync(0, DesktopEdgeTitleClosedY, EdgePanelAnimMs, Easing.CubicIn));
             }
             await Task.WhenAll(tasks);
+            interrupted = ((Task<bool>)tasks[0]).Result;
         }
         catch
         {
         }
 
-        // A drag or hover can reopen the panel while the close animation runs. Re-checking the
-        // flag here keeps an open panel from being hidden.
-        if (!_desktopEdgePanelOpen)
+        // A drag or hover can reopen the panel while the close animation runs, which cancels the
+        // slide; a cancelled slide leaves the panel to that drag or opening.
+        if (!_desktopEdgePanelOpen && !interrupted)
         {
             DesktopEdgePanel.IsVisible = false;
             DesktopEdgeDimmer.IsVisible = false;
