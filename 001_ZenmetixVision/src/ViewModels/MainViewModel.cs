@@ -121,8 +121,8 @@ public partial class MainViewModel : ViewModelBase, IQueryAttributable
 
         try
         {
-            if (e.Page is PasswordPopupPage puw)
-                if (!puw.Canceled)
+            if (e.Page is PasswordPopupPage passwordPopup)
+                if (!passwordPopup.Canceled)
                 {
                     // Checked first, so if several flags were set, edit mode takes precedence over
                     // the other actions.
