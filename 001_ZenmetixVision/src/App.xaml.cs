@@ -104,10 +104,10 @@ public partial class App : Application
         };
 
         #if WINDOWS
-        if (Application.Current?.Resources.TryGetValue("LightPrimaryColor", out var primaryColorHex) == true &&
-            primaryColorHex is Color primaryColor &&
-            Application.Current.Resources.TryGetValue("LightTextColor", out var textColorHex) &&
-            textColorHex is Color textOnPrimary)
+        if (Application.Current?.Resources.TryGetValue("LightPrimaryColor", out var primaryColorResource) == true &&
+            primaryColorResource is Color primaryColor &&
+            Application.Current.Resources.TryGetValue("LightTextColor", out var textColorResource) &&
+            textColorResource is Color textOnPrimary)
         {
             window.HandlerChanged += (sender, _) =>
             {
@@ -153,15 +153,15 @@ public partial class App : Application
                     titleBar.ButtonInactiveBackgroundColor = backgroundColor;
 
                     // Text + buttons foreground (FontColorHex)
-                    var fg = global::Windows.UI.Color.FromArgb(
+                    var foregroundColor = global::Windows.UI.Color.FromArgb(
                         (byte)(textOnPrimary.Alpha * 255),
                         (byte)(textOnPrimary.Red   * 255),
                         (byte)(textOnPrimary.Green * 255),
                         (byte)(textOnPrimary.Blue  * 255));
-                    titleBar.ForegroundColor         = fg;
-                    titleBar.InactiveForegroundColor = fg;
-                    titleBar.ButtonForegroundColor   = fg;
-                    titleBar.ButtonInactiveForegroundColor = fg;
+                    titleBar.ForegroundColor         = foregroundColor;
+                    titleBar.InactiveForegroundColor = foregroundColor;
+                    titleBar.ButtonForegroundColor   = foregroundColor;
+                    titleBar.ButtonInactiveForegroundColor = foregroundColor;
                 }
                 catch
                 {
