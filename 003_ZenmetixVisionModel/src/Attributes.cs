@@ -1,8 +1,6 @@
 #nullable disable annotations
 
 using System;
-using AttributeTargetsAnn = System.AttributeTargets;
-using AttributeUsageAnn = System.AttributeUsageAttribute;
 
 namespace Zenmetix.Vision.Model
 {
@@ -15,7 +13,7 @@ namespace Zenmetix.Vision.Model
   ///     <c>System.Web.Mvc.Controller.View(String, String)</c>.
   ///   </para>
   /// </summary>
-  [AttributeUsageAnn(AttributeTargetsAnn.Method | AttributeTargetsAnn.Parameter)]
+  [AttributeUsage(AttributeTargets.Method | AttributeTargets.Parameter)]
   public sealed class AspMvcViewAttribute : Attribute
   {
   }
@@ -24,7 +22,7 @@ namespace Zenmetix.Vision.Model
   ///   ASP.NET MVC attribute.
   ///   Indicates that a parameter is an MVC view component.
   /// </summary>
-  [AttributeUsageAnn(AttributeTargetsAnn.Parameter)]
+  [AttributeUsage(AttributeTargets.Parameter)]
   public sealed class AspMvcViewComponentAttribute : Attribute
   {
   }
@@ -33,7 +31,7 @@ namespace Zenmetix.Vision.Model
   ///   ASP.NET MVC attribute.
   ///   Indicates that a parameter is an MVC view component view.
   /// </summary>
-  [AttributeUsageAnn(AttributeTargetsAnn.Method | AttributeTargetsAnn.Parameter)]
+  [AttributeUsage(AttributeTargets.Method | AttributeTargets.Parameter)]
   public sealed class AspMvcViewComponentViewAttribute : Attribute
   {
   }
@@ -44,7 +42,7 @@ namespace Zenmetix.Vision.Model
   ///   Use this attribute for custom wrappers similar to
   ///   <c>System.Web.Mvc.Controller.RedirectToAction(String, String, Object)</c>.
   /// </summary>
-  [AttributeUsageAnn(AttributeTargetsAnn.Property | AttributeTargetsAnn.Parameter)]
+  [AttributeUsage(AttributeTargets.Property | AttributeTargets.Parameter)]
   public sealed class AspMvcActionSelectorAttribute : Attribute
   {
   }
@@ -52,8 +50,8 @@ namespace Zenmetix.Vision.Model
   /// <summary>
   /// Optional Name: the parameterless constructor leaves it null.
   /// </summary>
-  [AttributeUsageAnn(
-    AttributeTargetsAnn.Property | AttributeTargetsAnn.Field | AttributeTargetsAnn.Parameter)]
+  [AttributeUsage(
+    AttributeTargets.Property | AttributeTargets.Field | AttributeTargets.Parameter)]
   public sealed class HtmlElementAttributesAttribute : Attribute
   {
     [CanBeNull]
@@ -74,8 +72,8 @@ namespace Zenmetix.Vision.Model
   /// Name is required here; the only constructor sets it, and the private setter keeps it fixed
   /// afterwards.
   /// </summary>
-  [AttributeUsageAnn(
-    AttributeTargetsAnn.Property | AttributeTargetsAnn.Field | AttributeTargetsAnn.Parameter)]
+  [AttributeUsage(
+    AttributeTargets.Property | AttributeTargets.Field | AttributeTargets.Parameter)]
   public sealed class HtmlAttributeValueAttribute : Attribute
   {
     [NotNull]
@@ -92,7 +90,7 @@ namespace Zenmetix.Vision.Model
   ///   Use this attribute for custom wrappers similar to
   ///   <c>System.Web.WebPages.WebPageBase.RenderSection(String)</c>.
   /// </summary>
-  [AttributeUsageAnn(AttributeTargetsAnn.Method | AttributeTargetsAnn.Parameter)]
+  [AttributeUsage(AttributeTargets.Method | AttributeTargets.Parameter)]
   public sealed class RazorSectionAttribute : Attribute
   {
   }
@@ -100,8 +98,8 @@ namespace Zenmetix.Vision.Model
   /// <summary>
   /// Indicates how a method, constructor or property accesses the collection of its owner.
   /// </summary>
-  [AttributeUsageAnn(
-    AttributeTargetsAnn.Constructor | AttributeTargetsAnn.Method | AttributeTargetsAnn.Property)]
+  [AttributeUsage(
+    AttributeTargets.Constructor | AttributeTargets.Method | AttributeTargets.Property)]
   public sealed class CollectionAccessAttribute : Attribute
   {
     /// <summary>
@@ -117,7 +115,7 @@ namespace Zenmetix.Vision.Model
   /// <summary>
   /// Assertion-method is a method that doesn't return the value and instead of that always throws exception if the assertion is failed.
   /// </summary>
-  [AttributeUsageAnn(AttributeTargetsAnn.Method)]
+  [AttributeUsage(AttributeTargets.Method)]
   public sealed class AssertionMethodAttribute : Attribute
   {
   }
@@ -125,7 +123,7 @@ namespace Zenmetix.Vision.Model
   /// <summary>
   /// Attaches a condition kind to a parameter; the primary constructor fixes it.
   /// </summary>
-  [AttributeUsageAnn(AttributeTargetsAnn.Parameter)]
+  [AttributeUsage(AttributeTargets.Parameter)]
   public sealed class AssertionConditionAttribute(AssertionConditionType conditionType) : Attribute
   {
 
@@ -136,7 +134,7 @@ namespace Zenmetix.Vision.Model
   /// The obsolete message names the annotation to use instead.
   /// </summary>
   [Obsolete("Use [ContractAnnotation('=> halt')] instead")]
-  [AttributeUsageAnn(AttributeTargetsAnn.Method)]
+  [AttributeUsage(AttributeTargets.Method)]
   public sealed class TerminatesProgramAttribute : Attribute
   {
   }
@@ -144,17 +142,17 @@ namespace Zenmetix.Vision.Model
   /// <summary>
   /// Marker attribute with no state; only where it is applied matters.
   /// </summary>
-  [AttributeUsageAnn(AttributeTargetsAnn.Method)]
+  [AttributeUsage(AttributeTargets.Method)]
   public sealed class LinqTunnelAttribute : Attribute
   {
   }
 
-  [AttributeUsageAnn(AttributeTargetsAnn.Parameter)]
+  [AttributeUsage(AttributeTargets.Parameter)]
   public sealed class NoEnumerationAttribute : Attribute
   {
   }
 
-  [AttributeUsageAnn(AttributeTargetsAnn.Parameter)]
+  [AttributeUsage(AttributeTargets.Parameter)]
   public sealed class RegexPatternAttribute : Attribute
   {
   }
@@ -162,8 +160,8 @@ namespace Zenmetix.Vision.Model
   /// <summary>
   /// Applies to classes, structs, enums and interfaces, but not to members.
   /// </summary>
-  [AttributeUsageAnn(
-    AttributeTargetsAnn.Class | AttributeTargetsAnn.Struct | AttributeTargetsAnn.Enum | AttributeTargetsAnn.Interface)]
+  [AttributeUsage(
+    AttributeTargets.Class | AttributeTargets.Struct | AttributeTargets.Enum | AttributeTargets.Interface)]
   public sealed class NoReorderAttribute : Attribute
   {
   }
@@ -171,12 +169,12 @@ namespace Zenmetix.Vision.Model
   /// <summary>
   /// Indicates that the marked type is an items control in XAML.
   /// </summary>
-  [AttributeUsageAnn(AttributeTargetsAnn.Class)]
+  [AttributeUsage(AttributeTargets.Class)]
   public sealed class XamlItemsControlAttribute : Attribute
   {
   }
 
-  [AttributeUsageAnn(AttributeTargetsAnn.Property)]
+  [AttributeUsage(AttributeTargets.Property)]
   public sealed class XamlItemBindingOfItemsControlAttribute : Attribute
   {
   }
@@ -184,7 +182,7 @@ namespace Zenmetix.Vision.Model
   /// <summary>
   /// AllowMultiple lets one class list several tag-name and control-type pairs.
   /// </summary>
-  [AttributeUsageAnn(AttributeTargetsAnn.Class, AllowMultiple = true)]
+  [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
   public sealed class AspChildControlTypeAttribute : Attribute
   {
     public AspChildControlTypeAttribute([NotNull] string tagName, [NotNull] Type controlType)
@@ -202,17 +200,17 @@ namespace Zenmetix.Vision.Model
     public Type ControlType { get; private set; }
   }
 
-  [AttributeUsageAnn(AttributeTargetsAnn.Method | AttributeTargetsAnn.Property)]
+  [AttributeUsage(AttributeTargets.Method | AttributeTargets.Property)]
   public sealed class AspDataFieldAttribute : Attribute
   {
   }
 
-  [AttributeUsageAnn(AttributeTargetsAnn.Method | AttributeTargetsAnn.Property)]
+  [AttributeUsage(AttributeTargets.Method | AttributeTargets.Property)]
   public sealed class AspDataFieldsAttribute : Attribute
   {
   }
 
-  [AttributeUsageAnn(AttributeTargetsAnn.Property)]
+  [AttributeUsage(AttributeTargets.Property)]
   public sealed class AspMethodPropertyAttribute : Attribute
   {
   }
@@ -220,7 +218,7 @@ namespace Zenmetix.Vision.Model
   /// <summary>
   /// AllowMultiple lets a class declare several required attributes, one per usage.
   /// </summary>
-  [AttributeUsageAnn(AttributeTargetsAnn.Class, AllowMultiple = true)]
+  [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
   public sealed class AspRequiredAttributeAttribute : Attribute
   {
     public AspRequiredAttributeAttribute([NotNull] string attribute) =>
@@ -231,7 +229,7 @@ namespace Zenmetix.Vision.Model
     public string Attribute { get; private set; }
   }
 
-  [AttributeUsageAnn(AttributeTargetsAnn.Property)]
+  [AttributeUsage(AttributeTargets.Property)]
   public sealed class AspTypePropertyAttribute : Attribute
   {
     public AspTypePropertyAttribute(bool createConstructorReferences) =>
@@ -244,7 +242,7 @@ namespace Zenmetix.Vision.Model
   /// <summary>
   /// Assembly-level and repeatable, so each imported namespace takes its own attribute.
   /// </summary>
-  [AttributeUsageAnn(AttributeTargetsAnn.Assembly, AllowMultiple = true)]
+  [AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
   public sealed class RazorImportNamespaceAttribute([NotNull] string name) : Attribute
   {
 
@@ -255,7 +253,7 @@ namespace Zenmetix.Vision.Model
   /// <summary>
   /// Assembly-level and repeatable; each usage pairs one type with one field name.
   /// </summary>
-  [AttributeUsageAnn(AttributeTargetsAnn.Assembly, AllowMultiple = true)]
+  [AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
   public sealed class RazorInjectionAttribute([NotNull] string type, [NotNull] string fieldName) : Attribute
   {
 
@@ -266,7 +264,7 @@ namespace Zenmetix.Vision.Model
     public string FieldName { get; private set; } = fieldName;
   }
 
-  [AttributeUsageAnn(AttributeTargetsAnn.Assembly, AllowMultiple = true)]
+  [AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
   public sealed class RazorDirectiveAttribute([NotNull] string directive) : Attribute
   {
 
@@ -274,7 +272,7 @@ namespace Zenmetix.Vision.Model
     public string Directive { get; private set; } = directive;
   }
 
-  [AttributeUsageAnn(AttributeTargetsAnn.Assembly, AllowMultiple = true)]
+  [AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
   public sealed class RazorPageBaseTypeAttribute : Attribute
   {
     public RazorPageBaseTypeAttribute([NotNull] string baseType) =>
@@ -298,27 +296,27 @@ namespace Zenmetix.Vision.Model
     public string PageName { get; private set; }
   }
 
-  [AttributeUsageAnn(AttributeTargetsAnn.Method)]
+  [AttributeUsage(AttributeTargets.Method)]
   public sealed class RazorHelperCommonAttribute : Attribute
   {
   }
 
-  [AttributeUsageAnn(AttributeTargetsAnn.Property)]
+  [AttributeUsage(AttributeTargets.Property)]
   public sealed class RazorLayoutAttribute : Attribute
   {
   }
 
-  [AttributeUsageAnn(AttributeTargetsAnn.Method)]
+  [AttributeUsage(AttributeTargets.Method)]
   public sealed class RazorWriteLiteralMethodAttribute : Attribute
   {
   }
 
-  [AttributeUsageAnn(AttributeTargetsAnn.Method)]
+  [AttributeUsage(AttributeTargets.Method)]
   public sealed class RazorWriteMethodAttribute : Attribute
   {
   }
 
-  [AttributeUsageAnn(AttributeTargetsAnn.Parameter)]
+  [AttributeUsage(AttributeTargets.Parameter)]
   public sealed class RazorWriteMethodParameterAttribute : Attribute
   {
   }
