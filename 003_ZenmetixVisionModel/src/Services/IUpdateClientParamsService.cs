@@ -1,6 +1,6 @@
 namespace Zenmetix.Vision.Model.Services;
 
-public interface IUpdateClientParamsServicedsf
+public interface IUpdateClientParamsService
 {
     /// <summary>
     /// Note the order: height comes before width.
