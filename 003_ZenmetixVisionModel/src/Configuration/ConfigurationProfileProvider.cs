@@ -192,13 +192,13 @@ public class ConfigurationProfileProvider : ObservableObject, IConfigurationProf
             // written twice.
             if (profile.MainServerLoginTimeout == 0)
             {
-                profile.MainServerLoginTimeout = 60;
+                profile.MainServerLoginTimeout = ConfigurationProfile.DefaultLoginTimeout;
                 await UpdateProfileAsync(profile);
             }
 
             if (profile.BackupServerLoginTimeout == 0)
             {
-                profile.BackupServerLoginTimeout = 60;
+                profile.BackupServerLoginTimeout = ConfigurationProfile.DefaultLoginTimeout;
                 await UpdateProfileAsync(profile);
             }
         }
