@@ -58,7 +58,7 @@ public static class ToastService
         try
         {
             await Task.Delay(VisibleMs);
-            await toast.FadeToAsync(0, (uint)FadeOutMs, Easing.CubicIn);
+            await toast.FadeToAsync(0, FadeOutMs, Easing.CubicIn);
         }
         catch
         {
@@ -88,7 +88,7 @@ public static class ToastService
             // delay.
             if (MopupService.Instance.PopupStack.Contains(popup))
             {
-                await popup.Content.FadeToAsync(0, (uint)FadeOutMs, Easing.CubicIn);
+                await popup.Content.FadeToAsync(0, FadeOutMs, Easing.CubicIn);
                 await MopupService.Instance.RemovePageAsync(popup, false);
             }
         }
@@ -166,8 +166,7 @@ public static class ToastService
             HasSystemPadding = false;
             CloseWhenBackgroundIsClicked = false;
 
-            var toast = BuildToast(message);
-            Content = toast;
+            Content = BuildToast(message);
         }
     }
 }
