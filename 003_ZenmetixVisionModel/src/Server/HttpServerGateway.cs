@@ -435,12 +435,12 @@ public class HttpServerGateway : IServerGateway
         }
         catch (TaskCanceledException exception)
         {
-            this._logger.LogWarning(exception, "Timeout on [{Endpoint}]", LogSanitizer.Url(commandEndpoint));
+            _logger.LogWarning(exception, "Timeout on [{Endpoint}]", LogSanitizer.Url(commandEndpoint));
             return false;
         }
         catch (Exception ex)
         {
-            this._logger.LogError(ex, "There was an error when calling endpoint [{Endpoint}]",
+            _logger.LogError(ex, "There was an error when calling endpoint [{Endpoint}]",
                 LogSanitizer.Url(commandEndpoint));
             return false;
         }

@@ -322,7 +322,7 @@ public class ByodService
                 loadedProfile = await GetProfileFromUrl(uri);
                 // A null profile gets a plain alert with no retry, unlike the exception path
                 // below, which offers one.
-                if (loadedProfile == null!)
+                if (loadedProfile == null)
                 {
                     await _pageDialogService.DisplayAlertAsync(_translationProvider.GetValue("Error"),
                         _translationProvider.GetValue("ProfileLoadError"), _translationProvider.GetValue("Cancel"));
@@ -426,7 +426,7 @@ public class ByodService
 
         // The access key goes into the query without escaping, exactly as it was read from the
         // incoming link.
-        var uri = new UriBuilder(@environment)
+        var uri = new UriBuilder(environment)
         {
             Path = _appSettings.Endpoint,
             Query = $"?accessKey={accessKey}"
