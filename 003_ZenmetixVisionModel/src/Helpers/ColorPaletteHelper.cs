@@ -40,8 +40,8 @@ public static class ColorPaletteHelper
         if (string.IsNullOrWhiteSpace(hex)) return null;
         Microsoft.Maui.Graphics.Color? color = TryParseHex(hex);
         if (color is null) return null;
-        Microsoft.Maui.Graphics.Color? tc = string.IsNullOrWhiteSpace(fontColorHex) ? null : TryParseHex(fontColorHex);
-        return Derive(color, tc);
+        Microsoft.Maui.Graphics.Color? textColor = string.IsNullOrWhiteSpace(fontColorHex) ? null : TryParseHex(fontColorHex);
+        return Derive(color, textColor);
     }
 
     public static DerivedPalette Derive(Microsoft.Maui.Graphics.Color baseColor, Microsoft.Maui.Graphics.Color? textColorOverride = null)

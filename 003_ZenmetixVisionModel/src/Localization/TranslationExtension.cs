@@ -29,11 +29,11 @@ public class TranslationExtension : IMarkupExtension
     {
         if (Key == null) return "";
 
-        string val = _resourceDictionary.Get(Key, CultureInfo);
+        string translation = _resourceDictionary.Get(Key, CultureInfo);
 
         if (Converter != null)
         {
-            object convertedResult = Converter.Convert(val, typeof(string), ConverterParameter, CultureInfo);
+            object convertedResult = Converter.Convert(translation, typeof(string), ConverterParameter, CultureInfo);
             // A null result from the converter falls back to the raw translated string.
             if (convertedResult != null)
             {
@@ -41,6 +41,6 @@ public class TranslationExtension : IMarkupExtension
             }
         }
 
-        return val;
+        return translation;
     }
 }

@@ -79,9 +79,9 @@ public class CertificateTrustService : ICertificateTrustService {
         if (rejected == null) return;
 
         lock (_lock) {
-            foreach (var fp in rejected) {
-                if (!string.IsNullOrEmpty(fp))
-                    _rejectedFingerprints.Add(fp);
+            foreach (var key in rejected) {
+                if (!string.IsNullOrEmpty(key))
+                    _rejectedFingerprints.Add(key);
             }
         }
     }

@@ -26,12 +26,12 @@ public abstract class DefaultCertificateStore : ICertificateStore {
 
     public async Task<bool> CertificateExists(string host) {
         var certs = await DataContext.Fetch<CertificatePin>();
-        return certs.Any(b => b.Host == host);
+        return certs.Any(pin => pin.Host == host);
     }
 
     public async Task<bool> CertificateIsValid(string host, string fingerPrint) {
         var certs = await DataContext.Fetch<CertificatePin>();
-        return certs.Any(b => b.Host == host && b.FingerPrint == fingerPrint);
+        return certs.Any(pin => pin.Host == host && pin.FingerPrint == fingerPrint);
     }
 
     public async Task RemoveCertificates() {

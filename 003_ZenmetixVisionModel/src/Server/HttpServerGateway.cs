@@ -392,14 +392,14 @@ public class HttpServerGateway : IServerGateway
 
         // A faulted read rethrows its AggregateException inside the continuation, which fails the
         // awaited task.
-        await response.Content.ReadAsStringAsync().ContinueWith(x =>
+        await response.Content.ReadAsStringAsync().ContinueWith(readTask =>
         {
-            if (x is { IsFaulted: true, Exception: not null })
+            if (readTask is { IsFaulted: true, Exception: not null })
             {
-                throw x.Exception;
+                throw readTask.Exception;
             }
 
-            result = JsonConvert.DeserializeObject<T>(x.Result);
+            result = JsonConvert.DeserializeObject<T>(readTask.Result);
         });
 
         return result;

@@ -80,8 +80,8 @@ public class HandleUrlService : IHandleUrlService
         }
 
         // CheckOut shows a loading screen with an empty message key.
-        var value = connectionStatus == ConnectionStatus.CheckOut ? "" : connectionStatus.ToString();
+        var messageKey = connectionStatus == ConnectionStatus.CheckOut ? "" : connectionStatus.ToString();
 
-        ShowLoadingScreen(new LoadingMessage(value, formatValues));
+        ShowLoadingScreen(new LoadingMessage(messageKey, formatValues));
     }
 }

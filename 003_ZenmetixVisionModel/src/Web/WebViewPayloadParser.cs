@@ -25,8 +25,8 @@ namespace Zenmetix.Vision.Model.Web
             $"Can not open view since query parameter [url] is not present in URI [{uri}].");
         }
       }
-      var id = UrlUtility.GetQueryParameterValue(uri, "viewid");
-      if (string.IsNullOrEmpty(id))
+      var viewId = UrlUtility.GetQueryParameterValue(uri, "viewid");
+      if (string.IsNullOrEmpty(viewId))
       {
         throw new WebViewPayloadParseException(
           $"Can not open view since query parameter [viewid] is not present in URI [{uri}].");
@@ -36,7 +36,7 @@ namespace Zenmetix.Vision.Model.Web
 
       // An unknown viewid yields the enum's default value instead of failing; only an absent
       // viewid throws.
-      _ = Enum.TryParse(id, out VisualisationWindowIdentifier visualisationWindowIdentifier);
+      _ = Enum.TryParse(viewId, out VisualisationWindowIdentifier visualisationWindowIdentifier);
 
       return new WebViewPayload(visualisationWindowIdentifier, processedUrl, caption);
     }

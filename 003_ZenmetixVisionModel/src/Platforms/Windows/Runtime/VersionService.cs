@@ -5,12 +5,12 @@ namespace Zenmetix.Vision.Model.Platforms.Windows.Runtime;
 public class VersionService : BaseVersionService {
     public override string BuildNumber {
         get {
-            var arrayValues = Microsoft.Maui.ApplicationModel.AppInfo.VersionString.Split(".");
-            if (arrayValues.Length < 3) {
+            var versionParts = Microsoft.Maui.ApplicationModel.AppInfo.VersionString.Split(".");
+            if (versionParts.Length < 3) {
                 return Microsoft.Maui.ApplicationModel.AppInfo.Current.BuildString;
             }
 
-            return arrayValues[2];
+            return versionParts[2];
         }
     }
 
