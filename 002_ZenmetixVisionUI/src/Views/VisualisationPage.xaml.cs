@@ -42,8 +42,8 @@ public partial class VisualisationPage : ContentPage
 {
     private double _lastDispatchedWidth = -1;
     private double _lastDispatchedHeight = -1;
-    private double _lastWebViewW = -1;
-    private double _lastWebViewH = -1;
+    private double _lastWebViewWidth = -1;
+    private double _lastWebViewHeight = -1;
 
     /// <summary>
     /// These are retries after the first attempt. The attempts run at roughly 150, 500 and 1200 ms
@@ -108,10 +108,10 @@ public partial class VisualisationPage : ContentPage
         {
             trustService.ArmOneShotPrompt(serverHost);
         }
-        var visusvc = ServiceHelper.GetService<VisuService>();
-        if (visusvc is not null)
+        var visuService = ServiceHelper.GetService<VisuService>();
+        if (visuService is not null)
         {
-            visusvc.SetVisualisationVisible(true);
+            visuService.SetVisualisationVisible(true);
         }
 
         ResetFullScreenState();
@@ -136,10 +136,10 @@ public partial class VisualisationPage : ContentPage
 
         if (BindingContext is VisualisationViewModel vm)
         {
-            if (vm.ViewMenuEntryService is INotifyPropertyChanged vms)
+            if (vm.ViewMenuEntryService is INotifyPropertyChanged menuEntryService)
             {
-                vms.PropertyChanged -= OnViewMenuServicePropertyChanged;
-                vms.PropertyChanged += OnViewMenuServicePropertyChanged;
+                menuEntryService.PropertyChanged -= OnViewMenuServicePropertyChanged;
+                menuEntryService.PropertyChanged += OnViewMenuServicePropertyChanged;
             }
             vm.PropertyChanged -= OnGrmsGoodByeModeChanged;
             vm.PropertyChanged += OnGrmsGoodByeModeChanged;
@@ -164,9 +164,9 @@ public partial class VisualisationPage : ContentPage
         // visualisation.
         Dispatcher.DispatchDelayed(TimeSpan.FromMilliseconds(800), () =>
         {
-            if (BindingContext is VisualisationViewModel bvm)
+            if (BindingContext is VisualisationViewModel viewModel)
             {
-                bvm.PreWarmViewSelectionPopup();
+                viewModel.PreWarmViewSelectionPopup();
             }
         });
     }
@@ -177,8 +177,8 @@ public partial class VisualisationPage : ContentPage
 
         var trustService = ServiceHelper.GetService<ICertificateTrustService>();
         trustService?.DisarmOneShotPrompt();
-        var visusvc = ServiceHelper.GetService<VisuService>();
-        visusvc?.SetVisualisationVisible(false);
+        var visuService = ServiceHelper.GetService<VisuService>();
+        visuService?.SetVisualisationVisible(false);
         // The zoom is reset when leaving, so the next visualisation starts unzoomed.
         ServiceHelper.GetService<IMessageHub>()?.Publish<ResetZoomMessage>(new ResetZoomMessage());
         SizeChanged -= OnPageSizeChanged;
@@ -193,15 +193,15 @@ public partial class VisualisationPage : ContentPage
             ServiceHelper.GetService<IMessageHub>()?.Unsubscribe(_exitFullScreenSub);
             _exitFullScreenSub = null;
         }
-        if (BindingContext is VisualisationViewModel vmd
-            && vmd.ViewMenuEntryService is INotifyPropertyChanged vmds)
+        if (BindingContext is VisualisationViewModel viewModel
+            && viewModel.ViewMenuEntryService is INotifyPropertyChanged menuEntryService)
         {
-            vmds.PropertyChanged -= OnViewMenuServicePropertyChanged;
+            menuEntryService.PropertyChanged -= OnViewMenuServicePropertyChanged;
         }
-        if (BindingContext is VisualisationViewModel vmg)
+        if (BindingContext is VisualisationViewModel vm)
         {
-            vmg.PropertyChanged -= OnGrmsGoodByeModeChanged;
-            vmg.ClearViewSelectionPopupCache();
+            vm.PropertyChanged -= OnGrmsGoodByeModeChanged;
+            vm.ClearViewSelectionPopupCache();
         }
         DetachWindowsTitleBar();
         HookWindowsRefitTriggers(attach: false);
@@ -217,8 +217,8 @@ public partial class VisualisationPage : ContentPage
         // dispatches.
         _lastDispatchedWidth = -1;
         _lastDispatchedHeight = -1;
-        _lastWebViewW = -1;
-        _lastWebViewH = -1;
+        _lastWebViewWidth = -1;
+        _lastWebViewHeight = -1;
     }
 
     private void OnExitFullScreenRequested(ExitFullScreenRequestedMessage _)
@@ -251,7 +251,7 @@ public partial class VisualisationPage : ContentPage
         }
     }
 
-    private void OnSetVisuBlur(SetVisuBlurMessage msg)
+    private void OnSetVisuBlur(SetVisuBlurMessage message)
     {
         try
         {
@@ -262,14 +262,14 @@ public partial class VisualisationPage : ContentPage
 
             // One request is shared by all visible web views. Script failures are swallowed, so a
             // web view that is not ready does not break the others.
-            var req = new EvaluateJavaScriptAsyncRequest(msg.Enabled ? VisuBlurOn : VisuBlurOff);
+            var request = new EvaluateJavaScriptAsyncRequest(message.Enabled ? VisuBlurOn : VisuBlurOff);
             foreach (var child in WebViewContainer.Children)
             {
-                if (child is HybridWebView hw && hw.IsVisible)
+                if (child is HybridWebView webView && webView.IsVisible)
                 {
                     try
                     {
-                        hw.EvaluateJavaScriptAsync(req);
+                        webView.EvaluateJavaScriptAsync(request);
                     }
                     catch
                     {
@@ -298,13 +298,13 @@ public partial class VisualisationPage : ContentPage
 
         double width;
         double height;
-        if (_lastWebViewW > 0 && _lastWebViewH > 0)
+        if (_lastWebViewWidth > 0 && _lastWebViewHeight > 0)
         {
             // The last measured web view size is stored with width and height swapped, on the
             // assumption that a display-info change is a rotation. For example, 800 x 1280 becomes
             // 1280 x 800. The new layout may not be measured yet, so this avoids waiting for it.
-            width = _lastWebViewH;
-            height = _lastWebViewW;
+            width = _lastWebViewHeight;
+            height = _lastWebViewWidth;
         }
         else
         {
@@ -424,9 +424,9 @@ public partial class VisualisationPage : ContentPage
             var profileProvider = ServiceHelper.GetService<IConfigurationProfileProvider>();
             var id = profileProvider?.GetCurrent()?.Id ?? 0;
             // Profile ids of 0 or below, or profiles with no entry, count as "off".
-            if (settings is not null && id > 0 && settings.Get().DesktopAutoFullScreen.TryGetValue(id, out var on))
+            if (settings is not null && id > 0 && settings.Get().DesktopAutoFullScreen.TryGetValue(id, out var enabled))
             {
-                return on;
+                return enabled;
             }
         }
         catch
@@ -456,15 +456,15 @@ public partial class VisualisationPage : ContentPage
         {
             WebViewContainer.SizeChanged += OnWebViewContainerSizeChanged;
         }
-        var kids = WebViewContainer.Children;
-        for (var i = 0; i < kids.Count; i++)
+        var children = WebViewContainer.Children;
+        for (var i = 0; i < children.Count; i++)
         {
-            if (kids[i] is HybridWebView hw)
+            if (children[i] is HybridWebView webView)
             {
-                hw.Navigated -= OnHybridWebViewNavigated;
+                webView.Navigated -= OnHybridWebViewNavigated;
                 if (attach)
                 {
-                    hw.Navigated += OnHybridWebViewNavigated;
+                    webView.Navigated += OnHybridWebViewNavigated;
                 }
             }
         }
@@ -517,9 +517,9 @@ public partial class VisualisationPage : ContentPage
         {
             // Only the first visible web view that has a source is resized. The hidden ones are
             // left untouched.
-            if (child is HybridWebView hw && hw.IsVisible && hw.Source is not null)
+            if (child is HybridWebView webView && webView.IsVisible && webView.Source is not null)
             {
-                visible = hw;
+                visible = webView;
                 break;
             }
         }
@@ -527,9 +527,9 @@ public partial class VisualisationPage : ContentPage
         {
             return;
         }
-        var wv = overrideWidth ?? visible.Width;
-        var hv = overrideHeight ?? visible.Height;
-        if (wv <= 0 || hv <= 0)
+        var width = overrideWidth ?? visible.Width;
+        var height = overrideHeight ?? visible.Height;
+        if (width <= 0 || height <= 0)
         {
             return;
         }
@@ -537,20 +537,20 @@ public partial class VisualisationPage : ContentPage
         // rotation swap in OnMainDisplayInfoChanged.
         if (overrideWidth is null && overrideHeight is null)
         {
-            _lastWebViewW = visible.Width;
-            _lastWebViewH = visible.Height;
+            _lastWebViewWidth = visible.Width;
+            _lastWebViewHeight = visible.Height;
         }
         // The invariant culture keeps a dot as the decimal separator. For example, 1280.5 written
         // with a comma would become two JavaScript arguments.
-        var w = wv.ToString(CultureInfo.InvariantCulture);
-        var h = hv.ToString(CultureInfo.InvariantCulture);
+        var widthText = width.ToString(CultureInfo.InvariantCulture);
+        var heightText = height.ToString(CultureInfo.InvariantCulture);
         // The fit function is only called if the loaded page defines it. Other pages ignore the
         // call.
-        var js = $"if(typeof __zenmetixFit==='function')__zenmetixFit({w},{h});";
+        var script = $"if(typeof __zenmetixFit==='function')__zenmetixFit({widthText},{heightText});";
         try
         {
-            var req = new EvaluateJavaScriptAsyncRequest(js);
-            visible.EvaluateJavaScriptAsync(req);
+            var request = new EvaluateJavaScriptAsyncRequest(script);
+            visible.EvaluateJavaScriptAsync(request);
         }
         catch
         {
@@ -826,9 +826,9 @@ public partial class VisualisationPage : ContentPage
             }
             foreach (var child in WebViewContainer.Children)
             {
-                if (child is HybridWebView hw)
+                if (child is HybridWebView webView)
                 {
-                    hw.IsVisible = false;
+                    webView.IsVisible = false;
                 }
             }
         });
