@@ -918,7 +918,7 @@ public partial class VisualisationPage : ContentPage
 
         // The hover-open only fires when the mouse is within 2 units of the bottom edge. The grab
         // hint itself is 8 units tall.
-        if (point.Y < Height - 2)
+        if (point.Y < Height - ScreenEdgeContactTolerance)
         {
             return;
         }
