@@ -177,7 +177,7 @@ public partial class VisualisationViewModel : ViewModelBase
         ViewMenuEntryService = viewMenuEntryService;
         // The URL handler reuses this loading screen, so its messages go through the same text
         // building and logging.
-        handleUrlService.ShowLoadingScreenAction = ShowLoadingPageAsync;
+        handleUrlService.ShowLoadingScreenAction = ShowLoadingPage;
 
         _configurationProfileProvider.PropertyChanged += ConfigurationProfileProviderOnPropertyChanged;
         _messageHub.Subscribe<VisualisationWindowRequestedMessage>(WebViewRequested);
@@ -195,7 +195,7 @@ public partial class VisualisationViewModel : ViewModelBase
         GoToMainPageEnabled = !_visuService.IsByodMode;
 
         _activeProfileId = 0;
-        ShowLoadingPageAsync(new LoadingMessage(ConnectionStatus.Initializing.ToString(), []));
+        ShowLoadingPage(new LoadingMessage(ConnectionStatus.Initializing.ToString(), []));
         SplashImageSource = ByodService.GetDefaultSplashImage();
     }
 
@@ -209,7 +209,7 @@ public partial class VisualisationViewModel : ViewModelBase
         var newProfile = currentProfile is not null && _activeProfileId != currentProfile.Id;
         if (IsLoading || newProfile)
         {
-            ShowLoadingPageAsync(new LoadingMessage(ConnectionStatus.LoadingProfile.ToString(), []));
+            ShowLoadingPage(new LoadingMessage(ConnectionStatus.LoadingProfile.ToString(), []));
         }
 
         if (!await LoadCurrentProfile())
@@ -223,7 +223,7 @@ public partial class VisualisationViewModel : ViewModelBase
         // the screen is still open.
         if (IsLoading)
         {
-            ShowLoadingPageAsync(new LoadingMessage(ConnectionStatus.Initializing.ToString(), []));
+            ShowLoadingPage(new LoadingMessage(ConnectionStatus.Initializing.ToString(), []));
         }
 
         // The connection check starts only now, so the statuses it reports are not replaced by the
@@ -363,7 +363,7 @@ public partial class VisualisationViewModel : ViewModelBase
         GoodByeMessage = ByodService.GetGoodByeMessage();
     }
 
-    private void ShowLoadingPageAsync(LoadingMessage message)
+    private void ShowLoadingPage(LoadingMessage message)
     {
         // A null message closes the loading screen. Any other message opens it or updates it in
         // place.
@@ -432,16 +432,16 @@ public partial class VisualisationViewModel : ViewModelBase
 
     private async Task<bool> LoadCurrentProfile()
     {
-        var tempProfile = _configurationProfileProvider.GetCurrent();
-        if (tempProfile is null)
+        var currentProfile = _configurationProfileProvider.GetCurrent();
+        if (currentProfile is null)
         {
             return false;
         }
 
-        ProfileName = tempProfile.Name;
+        ProfileName = currentProfile.Name;
         // The name is refreshed even when the profile is unchanged; everything after this only
         // runs when the profile changes.
-        if (_activeProfileId == tempProfile.Id)
+        if (_activeProfileId == currentProfile.Id)
         {
             return true;
         }
@@ -464,7 +464,7 @@ public partial class VisualisationViewModel : ViewModelBase
             {
                 try
                 {
-                    await _visuService.PingWebVisu(tempProfile);
+                    await _visuService.PingWebVisu(currentProfile);
                     break;
                 }
                 catch (Exception)
@@ -479,7 +479,7 @@ public partial class VisualisationViewModel : ViewModelBase
         await Mopups.Services.MopupService.Instance.PopAllAsync();
         // The id is recorded before the branding is applied. A repeated NavigatedTo for the same
         // profile then returns early above and skips the reload.
-        _activeProfileId = tempProfile.Id;
+        _activeProfileId = currentProfile.Id;
         await CustomizeLoadingScreen();
         IsByodMode = _visuService.IsByodMode;
         GoToMainPageEnabled = !_visuService.IsByodMode;
