@@ -35,14 +35,14 @@ namespace Zenmetix.Vision.UI.Views
             {
                 this.Canceled = false;
                 var applicationSettings = ServiceHelper.GetService<ISettingsStore>().Get();
-                var service = ServiceHelper.GetService<ITranslationProvider>();
+                var translationProvider = ServiceHelper.GetService<ITranslationProvider>();
                 if (string.IsNullOrEmpty(Password?.Password))
                 {
-                    this.ShowError(service.GetValue("PasswordEmpty", Array.Empty<object>()));
+                    this.ShowError(translationProvider.GetValue("PasswordEmpty"));
                 }
                 else if (!Password.Password.Equals(applicationSettings.Password))
                 {
-                    this.ShowError(service.GetValue("PasswordWrong", Array.Empty<object>()));
+                    this.ShowError(translationProvider.GetValue("PasswordWrong"));
                 }
                 else
                 {
@@ -51,8 +51,8 @@ namespace Zenmetix.Vision.UI.Views
             }
             catch (Exception ex)
             {
-                ILogger service2 = ServiceHelper.GetService<ILogger<PasswordPopupPage>>();
-                service2.LogError(ex, "Password popup: unable to confirm", Array.Empty<object>());
+                ILogger logger = ServiceHelper.GetService<ILogger<PasswordPopupPage>>();
+                logger.LogError(ex, "Password popup: unable to confirm");
             }
         }
 
@@ -60,14 +60,14 @@ namespace Zenmetix.Vision.UI.Views
         {
             try
             {
-                IPopupNavigation service = ServiceHelper.GetService<IPopupNavigation>();
+                IPopupNavigation popupNavigation = ServiceHelper.GetService<IPopupNavigation>();
                 this.Canceled = true;
-                await service.PopAsync(true);
+                await popupNavigation.PopAsync(true);
             }
             catch (Exception ex)
             {
-                ILogger service2 = ServiceHelper.GetService<ILogger<PasswordPopupPage>>();
-                service2.LogError(ex, "Password popup: unable to cancel", Array.Empty<object>());
+                ILogger logger = ServiceHelper.GetService<ILogger<PasswordPopupPage>>();
+                logger.LogError(ex, "Password popup: unable to cancel");
             }
         }
 
@@ -78,10 +78,10 @@ namespace Zenmetix.Vision.UI.Views
                 this.ErrorLabel.Text = message;
                 this.ErrorLabel.IsVisible = true;
             }
-            object? obj = null;
-            if (this.AccentStripe != null && (Application.Current?.Resources.TryGetValue("ErrorColor", out obj) ?? false))
+            object? resource = null;
+            if (this.AccentStripe != null && (Application.Current?.Resources.TryGetValue("ErrorColor", out resource) ?? false))
             {
-                Color? color = obj as Color;
+                Color? color = resource as Color;
                 if (color != null)
                 {
                     this.AccentStripe.Color = color;
@@ -96,10 +96,10 @@ namespace Zenmetix.Vision.UI.Views
                 this.ErrorLabel.IsVisible = false;
                 this.ErrorLabel.Text = string.Empty;
             }
-            object? obj = null;
-            if (this.AccentStripe != null && (Application.Current?.Resources.TryGetValue("LightButtonColor", out obj) ?? false))
+            object? resource = null;
+            if (this.AccentStripe != null && (Application.Current?.Resources.TryGetValue("LightButtonColor", out resource) ?? false))
             {
-                Color? color = obj as Color;
+                Color? color = resource as Color;
                 if (color != null)
                 {
                     this.AccentStripe.Color = color;
