@@ -124,11 +124,11 @@ public partial class BackupConfigurationPageViewModel : ConfigurationViewModelBa
         {
             case nameof(BackupServerPort):
                 {
-                    if (int.TryParse(value, out int num))
+                    if (int.TryParse(value, out int port))
                     {
                         // Both bounds are inclusive. For example, port 1 and port 65535 pass,
                         // while 0 and 65536 fail.
-                        if (num is (< 1 or > 65535))
+                        if (port is (< 1 or > 65535))
                         {
                             return (false, _translationProvider.GetValue("ServerPortRange"));
                         }
@@ -144,11 +144,11 @@ public partial class BackupConfigurationPageViewModel : ConfigurationViewModelBa
 
             case nameof(BackupServerLoginTimeout):
                 {
-                    if (int.TryParse(value, out int num))
+                    if (int.TryParse(value, out int loginTimeout))
                     {
                         // The login timeout must be between 1 and 600 inclusive. For example, 600
                         // passes and 601 fails.
-                        if (num is (< 1 or > 600))
+                        if (loginTimeout is (< 1 or > 600))
                         {
                             return (false, _translationProvider.GetValue("ServerLoginTimeoutRange"));
                         }
@@ -162,9 +162,9 @@ public partial class BackupConfigurationPageViewModel : ConfigurationViewModelBa
 
             case nameof(BackupServerTimeout):
                 {
-                    if (int.TryParse(value, out int num))
+                    if (int.TryParse(value, out int timeout))
                     {
-                        if (num is (< 1 or > 600))
+                        if (timeout is (< 1 or > 600))
                         {
                             return (false, _translationProvider.GetValue("ServerTimeout"));
                         }

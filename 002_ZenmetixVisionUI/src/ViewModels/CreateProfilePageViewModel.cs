@@ -98,9 +98,9 @@ public partial class CreateProfilePageViewModel : ViewModelBase, IQueryAttributa
         // A missing or non-profile "profile" entry falls back to an empty new profile. In that
         // case Delete stays disabled, because DeleteActive was reset above and is only set to true
         // for a nonzero id.
-        if (query.TryGetValue("profile", out var value) && value is ConfigurationProfile p)
+        if (query.TryGetValue("profile", out var value) && value is ConfigurationProfile profile)
         {
-            _profile = p;
+            _profile = profile;
             if (_profile.Id != 0)
             {
                 Title = _translationProvider.GetValue("ProfileEdit");
@@ -119,16 +119,16 @@ public partial class CreateProfilePageViewModel : ViewModelBase, IQueryAttributa
         }
 
         // Restore BYOD full-screen as per-profile setting (only for existing profiles)
-        _profile.IsAutoFullScreenEnabled = _settingsStore.Get().DesktopAutoFullScreen.TryGetValue(_profile.Id, out var afs) && afs;
+        _profile.IsAutoFullScreenEnabled = _settingsStore.Get().DesktopAutoFullScreen.TryGetValue(_profile.Id, out var autoFullScreen) && autoFullScreen;
 
         // Every tab receives the same profile instance and is validated immediately. This lets
         // each tab's HasErrors reflect the loaded profile before the user changes anything, and
         // lets the Save and Delete commands re-query with that state.
-        var q = new Dictionary<string, object> { { "profile", _profile } };
-        _serverConfigurationViewModel.ApplyQueryAttributes(q);
-        _deviceConfigurationPageViewModel.ApplyQueryAttributes(q);
-        _backupConfigurationPageViewModel.ApplyQueryAttributes(q);
-        _advancedConfigurationPageViewModel.ApplyQueryAttributes(q);
+        var profileQuery = new Dictionary<string, object> { { "profile", _profile } };
+        _serverConfigurationViewModel.ApplyQueryAttributes(profileQuery);
+        _deviceConfigurationPageViewModel.ApplyQueryAttributes(profileQuery);
+        _backupConfigurationPageViewModel.ApplyQueryAttributes(profileQuery);
+        _advancedConfigurationPageViewModel.ApplyQueryAttributes(profileQuery);
 
         _serverConfigurationViewModel.ValidateProperties();
         _deviceConfigurationPageViewModel.ValidateProperties();
@@ -154,11 +154,11 @@ public partial class CreateProfilePageViewModel : ViewModelBase, IQueryAttributa
 
         if (_profile != null)
         {
-            var q = new Dictionary<string, object> { { "profile", _profile } };
+            var profileQuery = new Dictionary<string, object> { { "profile", _profile } };
             var subVm = GetSubViewModel(newValue);
-            if (subVm is IQueryAttributable qa)
+            if (subVm is IQueryAttributable queryAttributable)
             {
-                qa.ApplyQueryAttributes(q);
+                queryAttributable.ApplyQueryAttributes(profileQuery);
             }
         }
 
@@ -222,17 +222,17 @@ public partial class CreateProfilePageViewModel : ViewModelBase, IQueryAttributa
         // Navigation back happens whether or not a profile was present, but the confirmation toast
         // appears only after an actual removal.
         bool deleted = false;
-        if (_profile is { } p)
+        if (_profile is { } profile)
         {
             var active = _configurationProfileProvider.GetCurrent();
             // The active profile is unloaded before it is removed, so the service never keeps
             // running a profile that no longer exists.
-            if (active != null && p.Id == active.Id)
+            if (active != null && profile.Id == active.Id)
             {
                 await _visuService.UnloadCurrentConfigurationProfile();
             }
 
-            await _configurationProfileProvider.RemoveProfileAsync(p);
+            await _configurationProfileProvider.RemoveProfileAsync(profile);
             deleted = true;
         }
 

@@ -530,10 +530,10 @@ public partial class SettingsViewModel : ViewModelBase, IQueryAttributable
 
     partial void OnAppColorHexChanged(string value)
     {
-        var c = ColorPaletteHelper.TryParseHex(value);
-        if (c is not null)
+        var parsedColor = ColorPaletteHelper.TryParseHex(value);
+        if (parsedColor is not null)
         {
-            AppColorPreview = c;
+            AppColorPreview = parsedColor;
             // Only parseable input updates the preview and marks the colour changed. Invalid text
             // keeps the last valid preview.
             _appColorChanged = true;
