@@ -87,12 +87,12 @@ public partial class CreateProfilePage : ContentPage
         // iOS large-title behaviour: as soon as the user scrolls — even a little
         // — fade the big title out and the compact title in. The 80 px denominator
         // gives a ~80 px ramp of the fade.
-        var t = Math.Min(1d, Math.Max(0d, e.ScrollY / 80d));
-        // Example: at ScrollY 40, t is 0.5, so the big title is half transparent and raised 8
-        // units. Past 80, t stays at 1.
-        MainTitle.Opacity = 1 - t;
-        MainTitle.TranslationY = -t * 16;
-        BarTitle.Opacity = t;
+        var progress = Math.Min(1d, Math.Max(0d, e.ScrollY / 80d));
+        // Example: at ScrollY 40, progress is 0.5, so the big title is half transparent and raised 8
+        // units. Past 80, progress stays at 1.
+        MainTitle.Opacity = 1 - progress;
+        MainTitle.TranslationY = -progress * 16;
+        BarTitle.Opacity = progress;
     }
 
     private void OnHostTextChanged(object? sender, TextChangedEventArgs e)
@@ -140,8 +140,8 @@ public partial class CreateProfilePage : ContentPage
     private static void FitHostFont(Entry entry, string? text)
     {
         // Null text is treated the same as empty text.
-        var natural = text?.Length ?? 0;
-        if (natural == 0)
+        var textLength = text?.Length ?? 0;
+        if (textLength == 0)
         {
             // Empty: clear so the platform-default placeholder font applies.
             entry.ClearValue(Entry.FontSizeProperty);
@@ -177,7 +177,7 @@ public partial class CreateProfilePage : ContentPage
 
             // Shrinks 0.35 per character beyond 28, so a 38-char host on a phone gets 18 − 10 ×
             // 0.35 = 14.5, floored at minFont.
-            var estimated = maxFont - Math.Max(0, natural - 28) * 0.35;
+            var estimated = maxFont - Math.Max(0, textLength - 28) * 0.35;
             entry.FontSize = Math.Max(minFont, estimated);
             return;
         }
@@ -192,7 +192,7 @@ public partial class CreateProfilePage : ContentPage
         }
 
         // Assume an average character width of 0.7 em.
-        var fits = available / (natural * 0.7);
+        var fits = available / (textLength * 0.7);
         // Example: a 300-wide entry gives 256 available. A 20-char host gives 256 / (20 × 0.7) ≈
         // 18.3, which caps to 18 on phones. A 40-char host gives ≈ 9.1, which is raised to the
         // phone minimum of 12.

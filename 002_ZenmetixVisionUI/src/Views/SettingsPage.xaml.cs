@@ -25,10 +25,10 @@ public partial class SettingsPage : ContentPage
     {
         // Progress runs from 0 to 1 over the first 80 units of scroll and is clamped. For example,
         // ScrollY 40 gives 0.5, so the main title sits at half opacity and 8 units higher.
-        double p = Math.Min(1, Math.Max(0, e.ScrollY / 80.0));
-        MainTitle.Opacity = 1.0 - p;
-        MainTitle.TranslationY = -p * 16;
-        BarTitle.Opacity = p;
+        double progress = Math.Min(1, Math.Max(0, e.ScrollY / 80.0));
+        MainTitle.Opacity = 1.0 - progress;
+        MainTitle.TranslationY = -progress * 16;
+        BarTitle.Opacity = progress;
     }
     private async void OnIosBackButtonClicked(object sender, EventArgs e)
     {
