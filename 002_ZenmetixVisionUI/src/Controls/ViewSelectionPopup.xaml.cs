@@ -191,12 +191,12 @@ public partial class ViewSelectionPopup : PopupPage
         double viewNumberFont = Math.Clamp(rowBaseline * 0.55, 18.0, 100.0);
         double windowNumberFont = Math.Clamp(windowRowBaseline * 0.5, 14.0, 80.0);
         double closeFont = Math.Clamp(Math.Min(rowBaseline, windowRowBaseline) * 0.13, 9.0, 14.0);
-        double closePadding = closeFont * 0.6;
-        double closeMargin = closeFont * 0.25;
-        double numberBaseline = closeFont * 0.5;
+        double closePaddingX = closeFont * 0.6;
+        double closePaddingY = closeFont * 0.25;
+        double closeMargin = closeFont * 0.5;
 
-        ApplyTileFontSizes(ViewsTilesGrid, viewNumberFont, closeFont, closePadding, closeMargin, numberBaseline);
-        ApplyTileFontSizes(WindowsTilesGrid, windowNumberFont, closeFont, closePadding, closeMargin, numberBaseline);
+        ApplyTileFontSizes(ViewsTilesGrid, viewNumberFont, closeFont, closePaddingX, closePaddingY, closeMargin);
+        ApplyTileFontSizes(WindowsTilesGrid, windowNumberFont, closeFont, closePaddingX, closePaddingY, closeMargin);
 
         _sizeApplied = true;
     }
@@ -293,12 +293,12 @@ public class ControlViewColorBehavior : Behavior<Zenmetix.Vision.UI.Helpers.Hand
         if (viewModel != null)
         {
             // Tint once at attach time, because PropertyChanged only reports later changes.
-            UpdateIsSelected(bindable, viewModel.IsEnabled);
+            UpdateTint(bindable, viewModel.IsEnabled);
             viewModel.PropertyChanged += (s, e) =>
             {
                 if (e.PropertyName == nameof(VisualisationViewEntry.IsEnabled))
                 {
-                    UpdateIsSelected(bindable, viewModel.IsEnabled);
+                    UpdateTint(bindable, viewModel.IsEnabled);
                 }
 
                 if (e.PropertyName == nameof(VisualisationViewEntry.PreviewImage))
@@ -310,7 +310,7 @@ public class ControlViewColorBehavior : Behavior<Zenmetix.Vision.UI.Helpers.Hand
         base.OnAttachedTo(bindable);
     }
     
-    private void UpdateIsSelected(Zenmetix.Vision.UI.Helpers.HandledImageView bindable, bool isEnabled)
+    private void UpdateTint(Zenmetix.Vision.UI.Helpers.HandledImageView bindable, bool isEnabled)
     {
         if (isEnabled)
         {
