@@ -214,8 +214,8 @@ public partial class BarcodeReaderViewModel : ViewModelBase, IQueryAttributable
         try
         {
             // check for camera permissions (just in case...)
-            var checkCameraPermissions = await _cameraPermissions.CheckPermissionAsync();
-            if (checkCameraPermissions)
+            var hasCameraPermission = await _cameraPermissions.CheckPermissionAsync();
+            if (hasCameraPermission)
             {
                 ScannerEnabled = true;
                 ScannerPaused = false;

@@ -11,12 +11,12 @@ namespace Zenmetix.Vision.UI.ViewModels;
 /// </summary>
 public abstract class SubscribableViewModelBase : ViewModelBase
 {
-    private readonly IList<SubscriptionKey> _keyStore;
+    private readonly IList<SubscriptionKey> _subscriptionKeys;
 
     protected IMessageHub MessageHub { get; }
     protected SubscribableViewModelBase(IMessageHub messagingHub)
     {
-        _keyStore = new List<SubscriptionKey>();
+        _subscriptionKeys = new List<SubscriptionKey>();
         MessageHub = messagingHub;
     }
 
@@ -26,13 +26,13 @@ public abstract class SubscribableViewModelBase : ViewModelBase
     /// </summary>
     public void DeRegisterLifetimeSubscription(INavigationParameters parameters)
     {
-        foreach (var key in _keyStore)
+        foreach (var key in _subscriptionKeys)
         {
             MessageHub.Unsubscribe(key);
         }
     }
     protected void RegisterLifetimeSubscription<TMessage>(Action<TMessage> action)
     {
-        _keyStore.Add(MessageHub.Subscribe(action));
+        _subscriptionKeys.Add(MessageHub.Subscribe(action));
     }
 }
