@@ -450,7 +450,7 @@ public partial class ProfileManagementView : ContentView
         private static object Translate(string key) {
             // ProvideValue gets a null service provider, so the extension must not depend on one
             // here.
-            return ((IMarkupExtension)new TranslationExtension { Key = key }).ProvideValue(null);
+            return new TranslationExtension { Key = key }.ProvideValue(null);
         }
 
         /// <summary>
@@ -481,11 +481,11 @@ public partial class ProfileManagementView : ContentView
             // binding context.
             tapGesture.SetBinding(global::Microsoft.Maui.Controls.TapGestureRecognizer.CommandProperty, new global::Microsoft.Maui.Controls.Binding(
                 "AddProfileCommand",
-                source: global::Microsoft.Maui.Controls.NameScopeExtensions.FindByName<global::Microsoft.Maui.Controls.ContentView>(((global::Microsoft.Maui.Controls.Element)(this)), "ProfileManagementPageRoot")));
+                source: global::Microsoft.Maui.Controls.NameScopeExtensions.FindByName<global::Microsoft.Maui.Controls.ContentView>(this, "ProfileManagementPageRoot")));
 
             var iconLabel = new global::Microsoft.Maui.Controls.Label() {
                 FontFamily = "MaterialSymbols",
-                FontSize = ((double)(new global::Microsoft.Maui.Controls.OnIdiom<double>() { Phone = 33, Tablet = 37, Desktop = 39 })),
+                FontSize = new global::Microsoft.Maui.Controls.OnIdiom<double>() { Phone = 33, Tablet = 37, Desktop = 39 },
                 Opacity = 0.75,
                 HorizontalOptions = global::Microsoft.Maui.Controls.LayoutOptions.Center,
             };
@@ -495,15 +495,15 @@ public partial class ProfileManagementView : ContentView
             iconLabel.SetDynamicResource(global::Microsoft.Maui.Controls.Label.TextColorProperty, "LightTextColor");
 
             var captionLabel = new global::Microsoft.Maui.Controls.Label() {
-                FontSize = ((double)(new global::Microsoft.Maui.Controls.OnIdiom<double>() { Phone = 15, Tablet = 13, Desktop = 13 })),
+                FontSize = new global::Microsoft.Maui.Controls.OnIdiom<double>() { Phone = 15, Tablet = 13, Desktop = 13 },
                 Opacity = 0.7,
                 HorizontalTextAlignment = global::Microsoft.Maui.TextAlignment.Center,
             };
             // The caption is resolved once here with a null service provider; it does not follow a
             // later language change unless the template is built again.
-            captionLabel.SetValue(global::Microsoft.Maui.Controls.Label.TextProperty, ((global::Microsoft.Maui.Controls.Xaml.IMarkupExtension)new global::Zenmetix.Vision.Model.Localization.TranslationExtension() {
+            captionLabel.SetValue(global::Microsoft.Maui.Controls.Label.TextProperty, new global::Zenmetix.Vision.Model.Localization.TranslationExtension() {
                 Key = "NewProfileTile",
-            }).ProvideValue(null));
+            }.ProvideValue(null));
             captionLabel.SetDynamicResource(global::Microsoft.Maui.Controls.Label.TextColorProperty, "LightTextColor");
 
             var content = new global::Microsoft.Maui.Controls.Grid() {
@@ -527,12 +527,12 @@ public partial class ProfileManagementView : ContentView
             // the source is the root view itself.
             content.SetBinding(global::Microsoft.Maui.Controls.VisualElement.InputTransparentProperty, new global::Microsoft.Maui.Controls.Binding(
                 "BindingContext.DeleteActive",
-                source: global::Microsoft.Maui.Controls.NameScopeExtensions.FindByName<global::Microsoft.Maui.Controls.ContentView>(((global::Microsoft.Maui.Controls.Element)(this)), "ProfileManagementPageRoot")));
+                source: global::Microsoft.Maui.Controls.NameScopeExtensions.FindByName<global::Microsoft.Maui.Controls.ContentView>(this, "ProfileManagementPageRoot")));
 
             return new global::Microsoft.Maui.Controls.Border() {
                 Margin = new global::Microsoft.Maui.Thickness(6),
-                WidthRequest = ((double)(new global::Microsoft.Maui.Controls.OnIdiom<double>() { Phone = 320, Tablet = 370, Desktop = 390 })),
-                HeightRequest = ((double)(new global::Microsoft.Maui.Controls.OnIdiom<double>() { Phone = 120, Tablet = 170, Desktop = 160 })),
+                WidthRequest = new global::Microsoft.Maui.Controls.OnIdiom<double>() { Phone = 320, Tablet = 370, Desktop = 390 },
+                HeightRequest = new global::Microsoft.Maui.Controls.OnIdiom<double>() { Phone = 120, Tablet = 170, Desktop = 160 },
                 BackgroundColor = global::Microsoft.Maui.Graphics.Colors.Transparent,
                 Stroke = new global::Microsoft.Maui.Controls.SolidColorBrush(new global::Microsoft.Maui.Graphics.Color(1, 1, 1, 0.33333334f)),
                 StrokeDashArray = ((global::Microsoft.Maui.Controls.DoubleCollection)(new global::Microsoft.Maui.Controls.DoubleCollectionConverter().ConvertFromInvariantString("6,4"))),
@@ -863,7 +863,7 @@ public partial class ProfileManagementView
         // The translation extension is evaluated once here with no service provider, so the
         // caption keeps the text it gets at creation.
         caption.SetValue(Label.TextProperty,
-            ((IMarkupExtension)new TranslationExtension { Key = "NewProfileTile" }).ProvideValue(null));
+            new TranslationExtension { Key = "NewProfileTile" }.ProvideValue(null));
         caption.SetDynamicResource(Label.TextColorProperty, "LightTextColor");
 
         var content = new HorizontalStackLayout

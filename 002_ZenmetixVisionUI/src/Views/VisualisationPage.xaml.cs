@@ -180,7 +180,7 @@ public partial class VisualisationPage : ContentPage
         var visuService = ServiceHelper.GetService<VisuService>();
         visuService?.SetVisualisationVisible(false);
         // The zoom is reset when leaving, so the next visualisation starts unzoomed.
-        ServiceHelper.GetService<IMessageHub>()?.Publish<ResetZoomMessage>(new ResetZoomMessage());
+        ServiceHelper.GetService<IMessageHub>()?.Publish(new ResetZoomMessage());
         SizeChanged -= OnPageSizeChanged;
         DeviceDisplay.MainDisplayInfoChanged -= OnMainDisplayInfoChanged;
         if (_visuBlurSub is not null)
