@@ -2,7 +2,7 @@ namespace Zenmetix.Vision.UI.Behaviors
 {
     public class FadeVisibilityBehavior : Behavior<VisualElement>
     {
-        // ── IsShown : contrôle fondu + l'utilisateur peut le changer
+        // ── IsShown: drives the fade; the user can change it
         public static readonly BindableProperty IsShownProperty =
             BindableProperty.Create(
                 nameof(IsShown),
@@ -18,7 +18,7 @@ namespace Zenmetix.Vision.UI.Behaviors
             set => SetValue(IsShownProperty, value);
         }
 
-        // ── Durée (optionnel)
+        // ── Duration (optional)
         public static readonly BindableProperty DurationProperty =
             BindableProperty.Create(
                 nameof(Duration),
@@ -33,7 +33,7 @@ namespace Zenmetix.Vision.UI.Behaviors
             set => SetValue(DurationProperty, value);
         }
 
-        // ── Gestion des bindingcontext manuel 
+        // ── Binding context handled by hand
         private VisualElement _target;
 
         protected override void OnAttachedTo(VisualElement bindable)

@@ -353,7 +353,7 @@ public partial class ProfileManagementView : ContentView
                     },
                 },
             };
-            // Shares DeleteActive with line 28: the overlay shows exactly when the content grid
+            // Shares DeleteActive with the content grid above: the overlay shows exactly when that grid
             // ignores input.
             actionsOverlay.SetBinding(VisualElement.IsVisibleProperty, new Binding("BindingContext.DeleteActive", source: this));
 

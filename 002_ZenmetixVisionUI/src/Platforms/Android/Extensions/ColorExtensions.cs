@@ -5,7 +5,7 @@ using AColor = Android.Graphics.Color;
 namespace Zenmetix.Vision.UI.Platforms.Android.Extensions;
 
 /// <summary>
-/// Расширяющие методы для преобразования цветов между .NET MAUI и Android.
+/// Extension methods that convert colours between .NET MAUI and Android.
 /// </summary>
 public static class ColorExtensions
 {
