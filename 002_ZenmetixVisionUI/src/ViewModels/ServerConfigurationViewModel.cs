@@ -17,10 +17,6 @@ namespace Zenmetix.Vision.UI.ViewModels;
 /// backup servers, including options for TLS, ports, and timeouts. It exposes error messages for each configurable
 /// property and provides an asynchronous command to test server connectivity. This class is typically used in UI layers
 /// to support data binding and validation when users edit server settings.</remarks>
-/// <remarks>ServerConfigurationViewModel extends ConfigurationViewModelBase to support configuration of main and
-/// backup servers, including options for TLS, ports, and timeouts. It exposes error messages for each configurable
-/// property and provides an asynchronous command to test server connectivity. This class is typically used in UI layers
-/// to support data binding and validation when users edit server settings.</remarks>
 /// <remarks>Initializes a new instance of the ServerConfigurationViewModel class with the specified dependencies for
 /// translation, server communication, and logging.</remarks>
 /// <param name="translationProvider">The translation provider used to retrieve localized strings for the view model.</param>
