@@ -67,11 +67,11 @@ public static class EntryFocusSuppressor
         if (native is null) return;
 
         // Override the border brush states the TextBox template uses — transparent = no border.
-        var t = new UwpBrush(Microsoft.UI.Colors.Transparent);
-        native.Resources["TextControlBorderBrush"] = t;
-        native.Resources["TextControlBorderBrushPointerOver"] = t;
-        native.Resources["TextControlBorderBrushFocused"] = t;
-        native.Resources["TextControlBorderBrushDisabled"] = t;
+        var transparentBrush = new UwpBrush(Microsoft.UI.Colors.Transparent);
+        native.Resources["TextControlBorderBrush"] = transparentBrush;
+        native.Resources["TextControlBorderBrushPointerOver"] = transparentBrush;
+        native.Resources["TextControlBorderBrushFocused"] = transparentBrush;
+        native.Resources["TextControlBorderBrushDisabled"] = transparentBrush;
         // Zero thickness removes the space the border would take, not just its colour.
         native.BorderThickness = new Microsoft.UI.Xaml.Thickness(0);
 #endif
