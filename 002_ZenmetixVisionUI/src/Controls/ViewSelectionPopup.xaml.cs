@@ -7,7 +7,7 @@ using Zenmetix.Vision.UI.ViewModels;
 using Mopups.Pages;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Controls.Xaml;
-using MopupNavigator = Mopups.Services.MopupService;
+using Mopups.Services;
 
 namespace Zenmetix.Vision.UI.Controls;
 
@@ -67,7 +67,7 @@ public partial class ViewSelectionPopup : PopupPage
         try
         {
             // Closing failures are swallowed so a tap never throws out of the async void handler.
-            await MopupNavigator.Instance.RemovePageAsync(this, true);
+            await MopupService.Instance.RemovePageAsync(this, true);
         }
         catch
         {
