@@ -5,8 +5,8 @@ using Microsoft.UI.Xaml.Media;
 #endif
 using UiEntry = Microsoft.Maui.Controls.Entry;
 #if WINDOWS
-using UwpBorder = Microsoft.UI.Xaml.Controls.Border;
-using UwpBrush = Microsoft.UI.Xaml.Media.SolidColorBrush;
+using WinUIBorder = Microsoft.UI.Xaml.Controls.Border;
+using WinUIBrush = Microsoft.UI.Xaml.Media.SolidColorBrush;
 #endif
 
 namespace Zenmetix.Vision.UI.Controls;
@@ -67,7 +67,7 @@ public static class EntryFocusSuppressor
         if (native is null) return;
 
         // Override the border brush states the TextBox template uses — transparent = no border.
-        var transparentBrush = new UwpBrush(Microsoft.UI.Colors.Transparent);
+        var transparentBrush = new WinUIBrush(Microsoft.UI.Colors.Transparent);
         native.Resources["TextControlBorderBrush"] = transparentBrush;
         native.Resources["TextControlBorderBrushPointerOver"] = transparentBrush;
         native.Resources["TextControlBorderBrushFocused"] = transparentBrush;
