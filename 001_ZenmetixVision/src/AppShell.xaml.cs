@@ -19,11 +19,11 @@ public partial class AppShell : Shell
 
         var services = IPlatformApplication.Current!.Services;
 
-        // VM auflösen
+        // Resolve the view model
         BindingContext = services.GetService<AppShellViewModel>();
         _configurationProfileProvider = services.GetService<IConfigurationProfileProvider>();
 
-        // Optional: WindowTitle bei Profilwechsel aktualisieren
+        // The window title follows profile changes
         var hub = services.GetService<IMessageHub>();
         // Subscriptions only refresh the title; with no hub registered the title changes only on
         // navigation.
