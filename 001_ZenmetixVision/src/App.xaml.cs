@@ -119,7 +119,7 @@ public partial class App : Application
 
                 try
                 {
-                    var backgroundColor = Windows.UI.Color.FromArgb(
+                    var backgroundColor = global::Windows.UI.Color.FromArgb(
                         (byte)(primaryColor.Alpha * 255),
                         (byte)(primaryColor.Red   * 255),
                         (byte)(primaryColor.Green * 255),

@@ -28,6 +28,7 @@ using CoreWebView2NewWindowRequestedEventArgs = Microsoft.Web.WebView2.Core.Core
 using CoreWebView2ServerCertificateErrorDetectedEventArgs = Microsoft.Web.WebView2.Core.CoreWebView2ServerCertificateErrorDetectedEventArgs;
 using CoreWebView2WebErrorStatus = Microsoft.Web.WebView2.Core.CoreWebView2WebErrorStatus;
 using CoreWebView2WebMessageReceivedEventArgs = Microsoft.Web.WebView2.Core.CoreWebView2WebMessageReceivedEventArgs;
+using IHybridWebView = Zenmetix.Vision.Model.Interfaces.IHybridWebView;
 
 namespace Zenmetix.Vision.Model.Platforms.Windows.Handlers
 {
@@ -672,8 +673,8 @@ namespace Zenmetix.Vision.Model.Platforms.Windows.Handlers
                     return;
                 }
 
-                // Previews are only kept for enabled entries; the system configuration entry always gets one.
-                if (entry.Identifier != VisualisationWindowIdentifier.Systemconfiguration && !entry.IsEnabled)
+                // Previews are only kept for enabled entries; the main entry always gets one.
+                if (entry.Identifier != VisualisationWindowIdentifier.Main && !entry.IsEnabled)
                 {
                     return;
                 }
